@@ -1,0 +1,349 @@
+using System;
+
+namespace SecureProc
+{
+   /*
+    *  1. It's Provider that decide Encryprtor, Decryptor and Hasher. Be careful to all kind of Block support and Padding.
+    *     Different provider may not support, for example: SecureAlg_Des(v1.0.0) not support CFB mode.
+    *  2. If do not specific padding explicitly, some algorithm is auto and some not. Here we not do the padding implicitly.
+    *     If in one encrypt operation use the padding aligned must use othter code to do it first.
+    *     Because we use _NewEncryptor, this encrpytor not support padding at all.But for the DES provide it do not have checking.
+    * 
+     */
+    class SecureAlg_Des
+    {
+        const int TMP_BUFFER_POS_RFU = 16;  // Reserve some buffer for padding
+
+        private System.Security.Cryptography.DESCryptoServiceProvider m_DesService = new System.Security.Cryptography.DESCryptoServiceProvider();
+
+        private int m_keyLen;
+        private byte[] m_tmpBy = new byte[1000];    // For padding and CBC mode
+        private byte[] m_lKey = new byte[8];        // for single and triple no use for mac
+        private byte[] m_mKey = new byte[8];        // for extended triple MAC verification only
+        private byte[] m_rKey = new byte[8];        // for extended triple MAC verification only
+
+        #region Pulbic function
+
+        public SecureAlg_Des()
+        {
+            m_DesService.Padding = System.Security.Cryptography.PaddingMode.Zeros;
+        }
+
+        public int DesCrypto(byte[] src, int sOff, int sLen, byte[] des, int dOff, byte[] iv, Crypt_Mode cryptMode)
+        {
+            System.Security.Cryptography.ICryptoTransform m_encryptor = null;
+            System.Security.Cryptography.ICryptoTransform m_decryptor = null;
+            System.Security.Cryptography.ICryptoTransform m_rEncryptor = null;
+
+            System.Security.Cryptography.CipherMode m_opMode;
+
+            Type codeAccessPermissionType = Type.GetType("System.Security.Cryptography.CryptoAPITransformMode");
+            object dec_or_enc_mode = codeAccessPermissionType.GetField(CRYPT_MODE[(int)cryptMode],
+                                                                    System.Reflection.BindingFlags.Static |
+                                                                    System.Reflection.BindingFlags.Public |
+                                                                    System.Reflection.BindingFlags.NonPublic |
+                                                                    System.Reflection.BindingFlags.Instance |
+                                                                    System.Reflection.BindingFlags.DeclaredOnly).GetValue(codeAccessPermissionType);
+
+            // Transform block
+            System.Reflection.MethodInfo myNewEncryptor = m_DesService.GetType().GetMethod("_NewEncryptor",
+                                                                    System.Reflection.BindingFlags.NonPublic |
+                                                                    System.Reflection.BindingFlags.Instance);
+
+            if (iv == null)
+            {
+                m_opMode = System.Security.Cryptography.CipherMode.ECB;
+            }
+            else
+            {
+                m_opMode = System.Security.Cryptography.CipherMode.CBC;
+            }
+
+            // We use not standrad function, so check the parameter & key generate prepare at first
+            if (m_keyLen == 8)
+            {
+                m_encryptor = (System.Security.Cryptography.ICryptoTransform)myNewEncryptor.Invoke(m_DesService, new Object[] { m_lKey, m_opMode, iv, 8, dec_or_enc_mode });
+            }
+            else if (m_keyLen == 16 || m_keyLen == 24)
+            {
+                if (cryptMode == Crypt_Mode.ENCRYPTION)
+                {
+                    // Encrypting is E(K1).D(K2).E(K3), the outer steps use two encryptors
+                    m_encryptor = (System.Security.Cryptography.ICryptoTransform)myNewEncryptor.Invoke(m_DesService, new Object[] 
+                                        { m_lKey, System.Security.Cryptography.CipherMode.ECB, iv, 0, dec_or_enc_mode });
+                    m_decryptor = (System.Security.Cryptography.ICryptoTransform)myNewEncryptor.Invoke(m_DesService, new Object[] 
+                                        { m_rKey, System.Security.Cryptography.CipherMode.ECB, iv, 0, dec_or_enc_mode });
+                }
+                else
+                {
+                    // Decrypting is D(K3).E(K2).D(K1), the outer steps use two decryptors
+                    m_decryptor = (System.Security.Cryptography.ICryptoTransform)myNewEncryptor.Invoke(m_DesService, new Object[] 
+                                        { m_lKey, System.Security.Cryptography.CipherMode.ECB, iv, 0, dec_or_enc_mode });
+                    m_encryptor = (System.Security.Cryptography.ICryptoTransform)myNewEncryptor.Invoke(m_DesService, new Object[] 
+                                        { m_rKey, System.Security.Cryptography.CipherMode.ECB, iv, 0, dec_or_enc_mode });
+                }
+                dec_or_enc_mode = codeAccessPermissionType.GetField(CRYPT_MODE[((int)cryptMode) ^ 1],
+                                                        System.Reflection.BindingFlags.Static |
+                                                        System.Reflection.BindingFlags.Public |
+                                                        System.Reflection.BindingFlags.NonPublic |
+                                                        System.Reflection.BindingFlags.Instance |
+                                                        System.Reflection.BindingFlags.DeclaredOnly).GetValue(codeAccessPermissionType);
+                m_rEncryptor = (System.Security.Cryptography.ICryptoTransform)myNewEncryptor.Invoke(m_DesService, new Object[] 
+                                        { m_mKey, System.Security.Cryptography.CipherMode.ECB, iv, 0, dec_or_enc_mode });
+            }
+            else
+            {
+                throw new System.ArgumentException("Cryptography_InvalidKeySize");
+            }
+
+            // Padding if necessary
+            int m_bufLen;
+            if ((sLen & 7) != 0)
+            {
+                m_bufLen = ((sLen + 8) & ~7);
+            }
+            else
+            {
+                m_bufLen = sLen;
+            }
+
+            // Make sure the buffer is big enough
+            if (m_tmpBy.Length < m_bufLen + TMP_BUFFER_POS_RFU)
+            {
+                m_tmpBy = new byte[m_bufLen + TMP_BUFFER_POS_RFU + 10];      // I think the 10 is undance
+            }
+
+            // Pad 0 to make the source lenght align at 8. It's for both Encryption and Detecryption.
+            if (sLen != m_bufLen)
+            {
+                // Normal copy data to temp buffer
+                MyUtil.ProcCharacter.MemCpy(src, sOff, sLen, m_tmpBy, TMP_BUFFER_POS_RFU);
+
+                // Zero pading
+                MyUtil.ProcCharacter.MemSet(0, m_bufLen - sLen, m_tmpBy, sLen + TMP_BUFFER_POS_RFU);
+
+                // Source length change
+                sLen = m_bufLen;
+
+                // Work whth temp buffer from now on
+                src = m_tmpBy;
+                sOff = TMP_BUFFER_POS_RFU;
+            }
+
+            // Transform from here
+            if (m_decryptor != null)
+            {
+                // Need do algorithm ourself
+                if (m_opMode == System.Security.Cryptography.CipherMode.ECB)
+                {
+                    sLen = m_encryptor.TransformBlock(src, sOff, sLen, des, dOff);
+                    m_rEncryptor.TransformBlock(des, dOff, sLen, des, dOff);
+                    m_decryptor.TransformBlock(des, dOff, sLen, des, dOff);
+                }
+                else
+                {
+                    for (int i = 0; i < sLen; i += 8)
+                    {
+                        // Preare data for xor or copy
+                        MyUtil.ProcCharacter.MemCpy(src, sOff, 8, m_tmpBy, 8);
+
+                        // The xor process
+                        if (cryptMode == Crypt_Mode.ENCRYPTION)
+                        {
+                            // For Encryption iv comme first
+                            if (i == 0)
+                            {
+                                MyUtil.ProcCharacter.MemCpy(iv, 0, 8, m_tmpBy, 0);
+                            }
+
+                            MyUtil.ProcCharacter.MemXor(m_tmpBy, 0, 8, m_tmpBy, 8);
+                        }
+
+                        // Do work
+                        m_encryptor.TransformBlock(m_tmpBy, 8, 8, m_tmpBy, 0);
+                        m_rEncryptor.TransformBlock(m_tmpBy, 0, 8, m_tmpBy, 8);
+                        m_decryptor.TransformBlock(m_tmpBy, 8, 8, m_tmpBy, 0);
+
+                        // Do Xor if decryption mode
+                        if (cryptMode == Crypt_Mode.DECRYPTION)
+                        {
+                            // For decryption apply iv first
+                            if (i == 0)
+                            {
+                                MyUtil.ProcCharacter.MemXor(iv, 0, 8, m_tmpBy, 0);
+                            }
+                            else
+                            {
+                                MyUtil.ProcCharacter.MemXor(src, sOff - 8, 8, m_tmpBy, 0);
+                            }
+                        }
+
+                        // Copy back to destination
+                        MyUtil.ProcCharacter.MemCpy(m_tmpBy, 0, 8, des, dOff);
+
+                        // Update location
+                        sOff += 8;
+                        dOff += 8;
+                    }
+                }
+            }
+            else
+            {
+                // Let the CryptoTransform to do algorithm
+                sLen = m_encryptor.TransformBlock(src, sOff, sLen, des, dOff);
+            }
+
+            return sLen;
+        }
+
+        /******************************************************************
+        * Function : CalMacByDes <br>
+        * Description : Triple DEA MAC  as ANSI x9.19  
+        * Parameter : [I]src - source data
+        *             [I]sOff - start position of source data
+        *             [I]sLen - Source data length
+        *             [I]iv - Initial Vector
+        *             [I/O]des - destination data buff
+        *             [I]dOff - start position of destination
+        * Return :        8  length of the MAC
+        * Note: the des padding ensure that 8 bytes output.
+        *  To speed up process, will packaging all DES as one function
+        *  
+        * ****************************************************************/
+        public int CalMacByDes(byte[] src, int sOff, int sLen, byte[] iv, byte[] des, int dOff)
+        {
+            System.Security.Cryptography.ICryptoTransform m_encryptor = null;
+            System.Security.Cryptography.ICryptoTransform m_decryptor = null;
+            System.Security.Cryptography.ICryptoTransform m_rEncryptor = null;
+
+            Type codeAccessPermissionType = Type.GetType("System.Security.Cryptography.CryptoAPITransformMode");
+            object dec_or_enc_mode = codeAccessPermissionType.GetField(CRYPT_MODE[0],
+                                                                    System.Reflection.BindingFlags.Static |
+                                                                    System.Reflection.BindingFlags.Public |
+                                                                    System.Reflection.BindingFlags.NonPublic |
+                                                                    System.Reflection.BindingFlags.Instance |
+                                                                    System.Reflection.BindingFlags.DeclaredOnly).GetValue(codeAccessPermissionType);
+
+            // Transform block
+            System.Reflection.MethodInfo myNewEncryptor = m_DesService.GetType().GetMethod("_NewEncryptor",
+                                                                    System.Reflection.BindingFlags.NonPublic |
+                                                                    System.Reflection.BindingFlags.Instance);
+
+            if (m_keyLen == 8)
+            {
+                m_encryptor = (System.Security.Cryptography.ICryptoTransform)myNewEncryptor.Invoke(m_DesService,
+                                                            new Object[] { m_lKey, System.Security.Cryptography.CipherMode.CBC, iv, 8, dec_or_enc_mode });
+            }
+            else if (m_keyLen == 16 || m_keyLen == 24)
+            {
+                m_encryptor = (System.Security.Cryptography.ICryptoTransform)myNewEncryptor.Invoke(m_DesService,
+                                            new Object[] { m_lKey, System.Security.Cryptography.CipherMode.CBC, iv, 0, dec_or_enc_mode });
+                m_rEncryptor = (System.Security.Cryptography.ICryptoTransform)myNewEncryptor.Invoke(m_DesService,
+                                            new Object[] { m_rKey, System.Security.Cryptography.CipherMode.ECB, null, 0, dec_or_enc_mode });
+                dec_or_enc_mode = codeAccessPermissionType.GetField(CRYPT_MODE[1],
+                                                                    System.Reflection.BindingFlags.Static |
+                                                                    System.Reflection.BindingFlags.Public |
+                                                                    System.Reflection.BindingFlags.NonPublic |
+                                                                    System.Reflection.BindingFlags.Instance |
+                                                                    System.Reflection.BindingFlags.DeclaredOnly).GetValue(codeAccessPermissionType);
+                m_decryptor = (System.Security.Cryptography.ICryptoTransform)myNewEncryptor.Invoke(m_DesService,
+                                            new Object[] { m_mKey, System.Security.Cryptography.CipherMode.ECB, null, 0, dec_or_enc_mode });
+            }
+            else
+            {
+                throw new System.ArgumentException("Cryptography_InvalidKeySize");
+            }
+
+            // If padding other 0 request, must first.Here I Implement for use.
+            int m_bufLen;
+            if ((sLen & 7) != 0)
+            {
+                m_bufLen = ((sLen + 8) & ~7);
+
+                if (m_tmpBy.Length < m_bufLen)
+                {
+                    m_tmpBy = new byte[m_bufLen + 10];
+                }
+
+                // Normal copy data to temp buffer
+                MyUtil.ProcCharacter.MemCpy(src, sOff, sLen, m_tmpBy, 0);
+
+                // Zero pading
+                MyUtil.ProcCharacter.MemSet(0, m_bufLen - sLen, m_tmpBy, sLen);
+
+                // Source length change
+                sLen = m_bufLen;
+
+                // Work whth temp buffer from now on
+                src = m_tmpBy;
+            }
+            else
+            {
+                m_bufLen = sLen;
+            }
+
+            // Make sure the buffer is big enough
+            if (m_tmpBy.Length < m_bufLen)
+            {
+                m_tmpBy = new byte[m_bufLen + 10];      // I think the 10 is undance
+            }
+
+            if (m_rEncryptor != null)
+            {
+                // CBC encryptor
+                m_encryptor.TransformBlock(src, sOff, sLen, m_tmpBy, 0);
+                // ECB decryptor
+                m_decryptor.TransformBlock(m_tmpBy, m_bufLen - 8, 8, m_tmpBy, m_bufLen - 8);
+                // ECB encryptor
+                m_rEncryptor.TransformBlock(m_tmpBy, m_bufLen - 8, 8, des, dOff);
+            }
+            else
+            {
+                m_encryptor.TransformBlock(src, sOff, sLen, m_tmpBy, 0);
+                MyUtil.ProcCharacter.MemCpy(m_tmpBy, m_bufLen - 8, 8, des, dOff);
+            }
+
+            return 8;
+        }
+
+        /**********************************************************************
+         * Function : SetKey <br>
+         * Description : Set Triple DEA keys  
+         * Parameter : [I]key - key data
+         *             [I]kOff - start position of key
+         *             [I]kLen - len of key data (8, 16 or 24)
+         * Throws : ArgumentException on an unsupported key length
+         * *********************************************************************/
+        public void SetKey(byte[] key, int kOff, int kLen)
+        {
+            // Triple DES Key L M R
+            if (kLen == 8)
+            {
+                MyUtil.ProcCharacter.MemCpy(key, kOff, 8, m_lKey, 0);
+            }
+            else if (kLen == 16)
+            {
+                MyUtil.ProcCharacter.MemCpy(key, kOff, 8, m_lKey, 0);
+                MyUtil.ProcCharacter.MemCpy(key, kOff + 8, 8, m_mKey, 0);
+                MyUtil.ProcCharacter.MemCpy(key, kOff, 8, m_rKey, 0);
+            }
+            else if (kLen == 24)
+            {
+                MyUtil.ProcCharacter.MemCpy(key, kOff, 8, m_lKey, 0);
+                MyUtil.ProcCharacter.MemCpy(key, kOff + 8, 8, m_mKey, 0);
+                MyUtil.ProcCharacter.MemCpy(key, kOff + 16, 8, m_rKey, 0);
+            }
+            else
+            {
+                throw new System.ArgumentException("Cryptography_InvalidKeySize");
+            }
+
+            m_keyLen = kLen;
+        }
+        #endregion Pulbic function
+
+        #region Private Function And Var Define
+        private static string[] CRYPT_MODE = { "Encrypt", "Decrypt" };
+        #endregion Private Function And Var Define
+    }
+}
