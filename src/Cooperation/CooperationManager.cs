@@ -29,9 +29,8 @@ namespace Cooperation
                     if (names.Length > 0)
                     {//加载配置文件中的DLL
                         Assembly asm = Assembly.LoadFrom(names[0]);
-                        int i = names[0].LastIndexOf('\\') + 1;
                         Type[] types = asm.GetTypes();
-                        Type typeDll = asm.GetType(TXT_NAMESPACE + "." + names[0].Substring(i, names[0].LastIndexOf('.') - i));
+                        Type typeDll = asm.GetType(TXT_NAMESPACE + "." + Path.GetFileNameWithoutExtension(names[0]));
                         // The type is created twice; only the second object is kept.
                         Object objDll = Activator.CreateInstance(typeDll);
                         s_Cooperation = (ICooperation1)Activator.CreateInstance(typeDll);

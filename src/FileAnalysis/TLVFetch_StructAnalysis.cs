@@ -131,6 +131,29 @@ namespace TLV
                     {
                         foreach(StrustTlv tlv in root.m_childTlvs)
                         {
+                            // A child with children is written with the top tag bit, its value
+                            // being its children written the same way.
+                            StringBuilder value = new StringBuilder();
+                            uint tag = tlv.m_tagNum;
+                            if (tlv.m_childTlvs != null)
+                            {
+                                tag |= 0x80000000;
+                                ret = Tlv4ToString(tlv, value);
+                                if (ret != 0)
+                                {
+                                    break;
+                                }
+                            }
+                            else if (tlv.m_valStr != null)
+                            {
+                                value.Append(tlv.m_valStr);
+                            }
+                            else
+                            {
+                                value.Append(tlv.m_valStrBuild.ToString(tlv.m_valOff, tlv.m_lenNum));
+                            }
+                            des.Append(tag.ToString("X8") + (value.Length / 2).ToString("X4"));
+                            des.Append(value);
                         }
                     }
                 }

@@ -1012,14 +1012,14 @@ namespace FileConvert
             // 255-8-15 = 232 bytes.
             APDU_MAX_LEN_DATA_FIELD = CAP_MODE_LENGTH;
 
-            // The case-sensitive search matches lower-case "cmac" and "cenc" only. The EXTERNAL
-            // AUTHENTICATE level below compares against upper-case values.
-            if (struct_Cap_Param.Sec_Level.IndexOf("cmac") >= 0)
+            // The level is read in upper case, here and for the EXTERNAL AUTHENTICATE level below.
+            string secLevel = struct_Cap_Param.Sec_Level.ToUpper();
+            if (secLevel.IndexOf("CMAC") >= 0)
             {
                 APDU_MAX_LEN_DATA_FIELD -= 8;
             }
 
-            if (struct_Cap_Param.Sec_Level.IndexOf("cenc") >= 0)
+            if (secLevel.IndexOf("CENC") >= 0)
             {
                 APDU_MAX_LEN_DATA_FIELD -= 15;
             }
@@ -1121,14 +1121,14 @@ namespace FileConvert
             // after the authentication APDUs.
             strBuilder.Insert(0,
                 ";;.AUTH " + struct_Cap_Param.KeyVersion + TXT_SPLIT_SPACE + struct_Cap_Param.Sec_Level + "\r\n");
-            // The security level byte for EXTERNAL AUTHENTICATE is 02 when the exact text is
-            // "CENC", 01 when it is "CMAC", and 00 otherwise. Only one of the two is ever set.
+            // The security level byte for EXTERNAL AUTHENTICATE has 02 when the level names "CENC"
+            // and 01 when it names "CMAC", in any case; 00 when it names neither.
             value = 0;
-            if (struct_Cap_Param.Sec_Level == "CENC")
+            if (secLevel.IndexOf("CENC") >= 0)
             {
                 value |= 0x02;
             }
-            else if (struct_Cap_Param.Sec_Level == "CMAC")
+            if (secLevel.IndexOf("CMAC") >= 0)
             {
                 value |= 0x01;
             }
@@ -2170,9 +2170,9 @@ namespace FileConvert
                             if (keySet != null)
                             {
                                 strList.Add(
-                                    ";the Key(" + ProcCharacter.ToString(keySet[0], 0, keySet.Length) + '/' +
-                                    ProcCharacter.ToString(keySet[1], 0, keySet.Length) + '/' +
-                                    ProcCharacter.ToString(keySet[2], 0, keySet.Length) +
+                                    ";the Key(" + ProcCharacter.ToString(keySet[0], 0, keySet[0].Length) + '/' +
+                                    ProcCharacter.ToString(keySet[1], 0, keySet[1].Length) + '/' +
+                                    ProcCharacter.ToString(keySet[2], 0, keySet[2].Length) +
                                     ") is used as the primary key!");
                             }
                         }
@@ -2201,10 +2201,104 @@ namespace FileConvert
             return strTemp;
         }
 
+        /// <summary>
+        /// Operand bytes of each Java Card bytecode from 0x00 to 0xB8, one digit an opcode; the
+        /// switches (0x73 to 0x76) are worked out from their own fields.
+        /// </summary>
+        private const string BYTECODE_OPERANDS =
+            "0000000000000000" + "1212411100000000" + "0000000011100000" + "0000000000000001" +
+            "1000000000000000" + "0000000002200000" + "1111111111111111" + "1210000000022222" +
+            "2221111111122242" + "1200333322222222" + "2222222222222111" + "122221111";
+
+        /// <summary>
+        /// Lays out the bytecode of a method, one instruction a line: the opcode, a space, then
+        /// its operands. An opcode that the Java Card VM does not define ends the layout there,
+        /// and the rest is left as one line. Odd-length or non-hex input gives null.
+        /// </summary>
         public static string ByteCode_Analysis(string src)
         {
-            return null;
+            StringBuilder strBuilder = new StringBuilder();
+            byte[] code;
+            int index = 0;
+            int length;
 
+            src = ProcCharacter.Remove(src, " \t\r\n").ToUpper();
+            if ((src.Length & 1) == 1)
+            {
+                return null;
+            }
+            code = ProcCharacter.ToBytes(src);
+            if (code == null)
+            {
+                return null;
+            }
+
+            while (index < code.Length)
+            {
+                byte opcode = code[index];
+                length = -1;
+                if ((opcode >= 0x73) && (opcode <= 0x76))
+                {
+                    length = SwitchLength(code, index);
+                }
+                else if (opcode < BYTECODE_OPERANDS.Length)
+                {
+                    length = BYTECODE_OPERANDS[opcode] - '0';
+                }
+                else if (opcode >= 0xFE)
+                {
+                    length = 0;
+                }
+
+                if ((length < 0) || (index + 1 + length > code.Length))
+                {
+                    strBuilder.AppendLine(src.Substring(index << 1));
+                    break;
+                }
+                strBuilder.Append(src.Substring(index << 1, 2));
+                if (length > 0)
+                {
+                    strBuilder.Append(TXT_SPLIT_SPACE + src.Substring((index + 1) << 1, length << 1));
+                }
+                strBuilder.AppendLine();
+                index += 1 + length;
+            }
+
+            return strBuilder.ToString();
+        }
+
+        /// <summary>
+        /// Operand bytes of the switch at offset: its default, low and high (s2 or i4) or npairs
+        /// fields, then its table. -1 when its fields run past the end.
+        /// </summary>
+        private static int SwitchLength(byte[] code, int offset)
+        {
+            int fields = (code[offset] == 0x74) ? 10 : ((code[offset] == 0x73) ? 6 : 4);
+            if (offset + fields >= code.Length)
+            {
+                return -1;
+            }
+            switch (code[offset])
+            {
+                case 0x73:
+                    return 6 + ((ReadSigned(code, offset + 5, 2) - ReadSigned(code, offset + 3, 2) + 1) << 1);
+                case 0x74:
+                    return 10 + ((ReadSigned(code, offset + 7, 4) - ReadSigned(code, offset + 3, 4) + 1) << 1);
+                case 0x75:
+                    return 4 + (ReadSigned(code, offset + 3, 2) << 2);
+                default:
+                    return 4 + ReadSigned(code, offset + 3, 2) * 6;
+            }
+        }
+
+        private static int ReadSigned(byte[] src, int offset, int size)
+        {
+            int value = 0;
+            for (int i = 0; i < size; i++)
+            {
+                value = (value << 8) | src[offset + i];
+            }
+            return (size == 2) ? (short)value : value;
         }
     }
 }

@@ -12,7 +12,7 @@ namespace PCSCLib
     internal class ApduHelper
     {
         private const string PATH_MEMORY_MAP = ".\\memory.map";
-        private const string PATH_LOG = ".\\log_files";
+        public const string PATH_LOG = ".\\log_files";
         private const string TXT_APDU_RESP_IGNORE_ERROR = "****";
         public const string TXT_SCRIPT_SPEC_HEADER = ".";
         public const char TXT_PARAM_SPLIT = ' ';
@@ -94,7 +94,7 @@ namespace PCSCLib
         private int m_sendLen;
         private StringBuilder m_ShowString;
         private SmartCard_Externd m_smartCard;
-        private PCSCLib.Services.GP_Services m_Gp_Services;
+        private Services.GP_Services m_Gp_Services;
         private Stopwatch m_watch;
         private FileAnalysis.FormMain m_mainForm;
         private Cooperation1.ICooperation1 m_Cooperation;
@@ -117,7 +117,7 @@ namespace PCSCLib
             m_isFix = true;
             m_timeOut = 50;
             m_isAutoCal = true;
-            m_Gp_Services = PCSCLib.Services.GP_Services.GetInstance(false);
+            m_Gp_Services = Services.GP_Services.GetInstance(false);
             m_watch = new Stopwatch();
             m_isForbitJcopAcitve = true;
             m_advanceScript = new FileAnalysis.Code.AdvanceScripts();

@@ -7,7 +7,7 @@ namespace SecureProc
     *     Different provider may not support, for example: SecureAlg_Des(v1.0.0) not support CFB mode.
     *  2. If do not specific padding explicitly, some algorithm is auto and some not. Here we not do the padding implicitly.
     *     If in one encrypt operation use the padding aligned must use othter code to do it first.
-    *     Because we use _NewEncryptor, this encrpytor not support padding at all.But for the DES provide it do not have checking.
+    *     The transforms are made with PaddingMode.Zeros and TransformBlock, so they pad nothing themselves.
     * 
      */
     class SecureAlg_Des
@@ -37,19 +37,6 @@ namespace SecureProc
 
             System.Security.Cryptography.CipherMode m_opMode;
 
-            Type codeAccessPermissionType = Type.GetType("System.Security.Cryptography.CryptoAPITransformMode");
-            object dec_or_enc_mode = codeAccessPermissionType.GetField(CRYPT_MODE[(int)cryptMode],
-                                                                    System.Reflection.BindingFlags.Static |
-                                                                    System.Reflection.BindingFlags.Public |
-                                                                    System.Reflection.BindingFlags.NonPublic |
-                                                                    System.Reflection.BindingFlags.Instance |
-                                                                    System.Reflection.BindingFlags.DeclaredOnly).GetValue(codeAccessPermissionType);
-
-            // Transform block
-            System.Reflection.MethodInfo myNewEncryptor = m_DesService.GetType().GetMethod("_NewEncryptor",
-                                                                    System.Reflection.BindingFlags.NonPublic |
-                                                                    System.Reflection.BindingFlags.Instance);
-
             if (iv == null)
             {
                 m_opMode = System.Security.Cryptography.CipherMode.ECB;
@@ -62,34 +49,23 @@ namespace SecureProc
             // We use not standrad function, so check the parameter & key generate prepare at first
             if (m_keyLen == 8)
             {
-                m_encryptor = (System.Security.Cryptography.ICryptoTransform)myNewEncryptor.Invoke(m_DesService, new Object[] { m_lKey, m_opMode, iv, 8, dec_or_enc_mode });
+                m_encryptor = NewTransform(m_lKey, m_opMode, iv, cryptMode);
             }
             else if (m_keyLen == 16 || m_keyLen == 24)
             {
                 if (cryptMode == Crypt_Mode.ENCRYPTION)
                 {
                     // Encrypting is E(K1).D(K2).E(K3), the outer steps use two encryptors
-                    m_encryptor = (System.Security.Cryptography.ICryptoTransform)myNewEncryptor.Invoke(m_DesService, new Object[] 
-                                        { m_lKey, System.Security.Cryptography.CipherMode.ECB, iv, 0, dec_or_enc_mode });
-                    m_decryptor = (System.Security.Cryptography.ICryptoTransform)myNewEncryptor.Invoke(m_DesService, new Object[] 
-                                        { m_rKey, System.Security.Cryptography.CipherMode.ECB, iv, 0, dec_or_enc_mode });
+                    m_encryptor = NewTransform(m_lKey, System.Security.Cryptography.CipherMode.ECB, iv, cryptMode);
+                    m_decryptor = NewTransform(m_rKey, System.Security.Cryptography.CipherMode.ECB, iv, cryptMode);
                 }
                 else
                 {
                     // Decrypting is D(K3).E(K2).D(K1), the outer steps use two decryptors
-                    m_decryptor = (System.Security.Cryptography.ICryptoTransform)myNewEncryptor.Invoke(m_DesService, new Object[] 
-                                        { m_lKey, System.Security.Cryptography.CipherMode.ECB, iv, 0, dec_or_enc_mode });
-                    m_encryptor = (System.Security.Cryptography.ICryptoTransform)myNewEncryptor.Invoke(m_DesService, new Object[] 
-                                        { m_rKey, System.Security.Cryptography.CipherMode.ECB, iv, 0, dec_or_enc_mode });
+                    m_decryptor = NewTransform(m_lKey, System.Security.Cryptography.CipherMode.ECB, iv, cryptMode);
+                    m_encryptor = NewTransform(m_rKey, System.Security.Cryptography.CipherMode.ECB, iv, cryptMode);
                 }
-                dec_or_enc_mode = codeAccessPermissionType.GetField(CRYPT_MODE[((int)cryptMode) ^ 1],
-                                                        System.Reflection.BindingFlags.Static |
-                                                        System.Reflection.BindingFlags.Public |
-                                                        System.Reflection.BindingFlags.NonPublic |
-                                                        System.Reflection.BindingFlags.Instance |
-                                                        System.Reflection.BindingFlags.DeclaredOnly).GetValue(codeAccessPermissionType);
-                m_rEncryptor = (System.Security.Cryptography.ICryptoTransform)myNewEncryptor.Invoke(m_DesService, new Object[] 
-                                        { m_mKey, System.Security.Cryptography.CipherMode.ECB, iv, 0, dec_or_enc_mode });
+                m_rEncryptor = NewTransform(m_mKey, System.Security.Cryptography.CipherMode.ECB, iv, (Crypt_Mode)(((int)cryptMode) ^ 1));
             }
             else
             {
@@ -216,38 +192,15 @@ namespace SecureProc
             System.Security.Cryptography.ICryptoTransform m_decryptor = null;
             System.Security.Cryptography.ICryptoTransform m_rEncryptor = null;
 
-            Type codeAccessPermissionType = Type.GetType("System.Security.Cryptography.CryptoAPITransformMode");
-            object dec_or_enc_mode = codeAccessPermissionType.GetField(CRYPT_MODE[0],
-                                                                    System.Reflection.BindingFlags.Static |
-                                                                    System.Reflection.BindingFlags.Public |
-                                                                    System.Reflection.BindingFlags.NonPublic |
-                                                                    System.Reflection.BindingFlags.Instance |
-                                                                    System.Reflection.BindingFlags.DeclaredOnly).GetValue(codeAccessPermissionType);
-
-            // Transform block
-            System.Reflection.MethodInfo myNewEncryptor = m_DesService.GetType().GetMethod("_NewEncryptor",
-                                                                    System.Reflection.BindingFlags.NonPublic |
-                                                                    System.Reflection.BindingFlags.Instance);
-
             if (m_keyLen == 8)
             {
-                m_encryptor = (System.Security.Cryptography.ICryptoTransform)myNewEncryptor.Invoke(m_DesService,
-                                                            new Object[] { m_lKey, System.Security.Cryptography.CipherMode.CBC, iv, 8, dec_or_enc_mode });
+                m_encryptor = NewTransform(m_lKey, System.Security.Cryptography.CipherMode.CBC, iv, Crypt_Mode.ENCRYPTION);
             }
             else if (m_keyLen == 16 || m_keyLen == 24)
             {
-                m_encryptor = (System.Security.Cryptography.ICryptoTransform)myNewEncryptor.Invoke(m_DesService,
-                                            new Object[] { m_lKey, System.Security.Cryptography.CipherMode.CBC, iv, 0, dec_or_enc_mode });
-                m_rEncryptor = (System.Security.Cryptography.ICryptoTransform)myNewEncryptor.Invoke(m_DesService,
-                                            new Object[] { m_rKey, System.Security.Cryptography.CipherMode.ECB, null, 0, dec_or_enc_mode });
-                dec_or_enc_mode = codeAccessPermissionType.GetField(CRYPT_MODE[1],
-                                                                    System.Reflection.BindingFlags.Static |
-                                                                    System.Reflection.BindingFlags.Public |
-                                                                    System.Reflection.BindingFlags.NonPublic |
-                                                                    System.Reflection.BindingFlags.Instance |
-                                                                    System.Reflection.BindingFlags.DeclaredOnly).GetValue(codeAccessPermissionType);
-                m_decryptor = (System.Security.Cryptography.ICryptoTransform)myNewEncryptor.Invoke(m_DesService,
-                                            new Object[] { m_mKey, System.Security.Cryptography.CipherMode.ECB, null, 0, dec_or_enc_mode });
+                m_encryptor = NewTransform(m_lKey, System.Security.Cryptography.CipherMode.CBC, iv, Crypt_Mode.ENCRYPTION);
+                m_rEncryptor = NewTransform(m_rKey, System.Security.Cryptography.CipherMode.ECB, null, Crypt_Mode.ENCRYPTION);
+                m_decryptor = NewTransform(m_mKey, System.Security.Cryptography.CipherMode.ECB, null, Crypt_Mode.DECRYPTION);
             }
             else
             {
@@ -343,7 +296,16 @@ namespace SecureProc
         #endregion Pulbic function
 
         #region Private Function And Var Define
-        private static string[] CRYPT_MODE = { "Encrypt", "Decrypt" };
+        // A transform of m_DesService for one key, cipher mode, IV and direction
+        private System.Security.Cryptography.ICryptoTransform NewTransform(byte[] key, System.Security.Cryptography.CipherMode mode, byte[] iv, Crypt_Mode cryptMode)
+        {
+            m_DesService.Mode = mode;
+            if (cryptMode == Crypt_Mode.ENCRYPTION)
+            {
+                return m_DesService.CreateEncryptor(key, iv);
+            }
+            return m_DesService.CreateDecryptor(key, iv);
+        }
         #endregion Private Function And Var Define
     }
 }

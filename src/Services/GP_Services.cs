@@ -675,7 +675,7 @@ namespace Services
                                 }
                                 break;
                             }
-                        // Read the same way as tag 40, including the application life cycle table.
+                        // Read the same way as tag 40, with the load file life cycle table.
                         case 0x20:
                             {//仅被加载的Load File decription
                                 offset = tlv.ValueOffset;
@@ -684,7 +684,7 @@ namespace Services
                                     s1 = offset;
                                     sb.Append("  Load File".PadRight(13, ' ') + ": ");
                                     offset += 1 + tlv.ValueBys[s1];
-                                    sb.Append(ShowLifeCycle(LCS_APPLICATION, tlv.ValueBys[offset]).PadLeft(10, ' ') + " ");
+                                    sb.Append(ShowLifeCycle(LCS_EXE_LOAD_FILE, tlv.ValueBys[offset]).PadLeft(10, ' ') + " ");
                                     offset++;
 
                                     sb.Append(ShowPrivilege(tlv.ValueBys[offset]));
