@@ -339,7 +339,7 @@ namespace PCSCLib
             lock (strBuild)
             {
                 string strAdpuReap = ProcCharacter.ToString(apduResp, arOff, arLen);
-                strBuild.AppendLine("=> " + strAdpuReap);
+                strBuild.Append("=> " + strAdpuReap + "\r\n");
                 // The response line ends with the 4-digit SW plus "\r\n", so inserting at Length-6
                 // and then Length-2 wraps the SW in parentheses: "=> 0102 9000" becomes "=>
                 // 0102(9000)".
@@ -355,7 +355,7 @@ namespace PCSCLib
 
         private void DisplayAdpuResp(string apduResp, Stopwatch watch, StringBuilder strBuild)
         {
-            strBuild.AppendLine("=> " + apduResp);
+            strBuild.Append("=> " + apduResp + "\r\n");
             strBuild = strBuild.Insert(strBuild.Length - 6, "(");
             strBuild = strBuild.Insert(strBuild.Length - 2, ")");
             if (watch != null)

@@ -1,0 +1,60 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using FileAnalysis;
+using PCSCLib;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace FileAnalysis.Tests
+{
+    // The window as the program starts it, linked to a reader agent run in this process.
+    static class Harness
+    {
+        public static FormMain StartWithAgent()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            Thread agent = new Thread(() =>
+            {
+                try
+                {
+                    TcpClient client = listener.AcceptTcpClient();
+                    listener.Stop();
+                    new CardAgent.Agent().Serve(client.GetStream());
+                }
+                catch (System.Exception)
+                {
+                }
+            });
+            agent.IsBackground = true;
+            agent.Start();
+            return new FormMain(new[] { "127.0.0.1:" + port });
+        }
+
+        public static ApduHelper Helper(FormMain form)
+        {
+            return (ApduHelper)form.UI_Access(8, "m_apduHelper");
+        }
+
+        public static string Output(FormMain form)
+        {
+            return (string)form.UI_Access(8, "m_tbOutput.Text");
+        }
+
+        public static string Status(FormMain form)
+        {
+            return (string)form.UI_Access(8, "m_tsslStatus.Text");
+        }
+
+        // Runs a typed line as Send does, and gives the output it adds.
+        public static string Command(FormMain form, string line)
+        {
+            int start = Output(form).Length;
+            Helper(form).RunBatCommand1(line);
+            return Output(form).Substring(start);
+        }
+    }
+}
