@@ -207,14 +207,15 @@ namespace FileAnalysis.Code
                                 ret = SetLabel(parms[0], lineNum);
 
                                 // When a pending forward GOTO is in progress, lineNum is set to
-                                // the stored position of the pending label; m_isInGotoProcess is
-                                // not cleared here.
+                                // the stored position of the pending label, and the GOTO ends
+                                // once its label is reached.
                                 if (m_isInGotoProcess != null)
                                 {
                                     TLabelUnit labelUnit = GetLabel(m_isInGotoProcess);
                                     if (labelUnit != null)
                                     {
                                         lineNum = labelUnit.m_labelPos;
+                                        m_isInGotoProcess = null;
                                     }
                                 }
                             }

@@ -1,0 +1,92 @@
+using System.IO;
+using FileAnalysis.Code;
+using Xunit;
+
+namespace FileAnalysis.Tests
+{
+    public class ScriptTests
+    {
+        // A script file in the working folder, and its path as the window hands it on.
+        private static string ScriptFile(string name, string[] lines)
+        {
+            File.WriteAllLines(name, lines);
+            return Path.GetFullPath(name).Replace('/', '\\');
+        }
+
+        [Fact]
+        public void TypedDirectiveRunsWithoutACard()
+        {
+            FormMain form = new FormMain(new string[0]);
+            Assert.Contains("already sleep100ms", Harness.Command(form, ".SLEEP 100"));
+            Assert.Contains(".SWITCHIGNOREAPPLET", Harness.Command(form, ".HELP"));
+        }
+
+        [Fact]
+        public void ScriptRunWritesItsLogAndAPassedReport()
+        {
+            FormMain form = new FormMain(new string[0]);
+            string[] lines = { ".=SETVALUE(N,1)", ".=IF(.=EQUAL(.=GETVALUE(N),1))", ".SLEEP 10", ".STARTWATCH", ".STOPWATCH" };
+            string path = ScriptFile("script_ok.txt", lines);
+            form.RunScriptsThread(new object[] { lines, path });
+
+            Assert.Equal(0, form.Thread_Status);
+            Assert.Contains("already sleep10ms", Harness.Output(form));
+            ApduLog log = (ApduLog)form.UI_Access(8, "m_apduLog");
+            string report = log.GetReportFileText(null);
+            Assert.Contains("script_ok.txt: passed", report);
+            Assert.Contains("(" + path + ")", report);
+            string logDir = log.GetLogDirectory().Replace('\\', '/');
+            Assert.StartsWith("./log_files/script_ok_", logDir);
+            string[] logs = Directory.GetFiles(logDir, "script_ok_*.log");
+            Assert.Contains("already sleep10ms", File.ReadAllText(Assert.Single(logs)));
+        }
+
+        [Fact]
+        public void FailingLineIsListedAndTheRunReportedAsFailed()
+        {
+            FormMain form = new FormMain(new string[0]);
+            form.UI_Access(9, "m_apduHelper.IGNORE_ERROR", true);
+            string[] lines = { ".SLEEP 1", "80CA00CF02" };
+            form.RunScriptsThread(new object[] { lines, ScriptFile("script_bad.txt", lines) });
+
+            Assert.Equal(4, form.Thread_Status);
+            Assert.Contains("error line: 2", (string)form.UI_Access(8, "m_tbErrors.Text"));
+            ApduLog log = (ApduLog)form.UI_Access(8, "m_apduLog");
+            Assert.Contains("script_bad.txt: failed", log.GetReportFileText(null));
+        }
+
+        private static int Run(AdvanceScripts scripts, string line, int lineNum)
+        {
+            Assert.Equal(0, scripts.ProcessAdvancedScript(ref line, ref lineNum));
+            return lineNum;
+        }
+
+        [Fact]
+        public void GotoJumpsBackToItsLabelAndForwardPastSkippedLines()
+        {
+            AdvanceScripts scripts = new AdvanceScripts();
+            Assert.Equal(4, Run(scripts, ".=SETLABEL(L)", 3));
+            Assert.Equal(4, Run(scripts, ".=GOTO(L)", 7));
+
+            Run(scripts, ".=SETVALUE(X,1)", 0);
+            // A forward GOTO also steps over the line after it.
+            Assert.Equal(3, Run(scripts, ".=GOTO(M)", 1));
+            Assert.Equal(4, Run(scripts, ".=SETVALUE(X,2)", 3));
+            Assert.Equal(5, Run(scripts, ".=SETLABEL(M)", 4));
+            Assert.Equal(7, Run(scripts, ".=IF(.=EQUAL(.=GETVALUE(X),2))", 5));
+        }
+
+        [Fact]
+        public void FalseIfSkipsALineAndAnUnknownFunctionFails()
+        {
+            AdvanceScripts scripts = new AdvanceScripts();
+            Assert.Equal(2, Run(scripts, ".=IF(.=GREATER(1,2))", 0));
+            Assert.Equal(1, Run(scripts, ".=IF(.=GREATER(2,1))", 0));
+
+            string line = ".=NOSUCH(1)";
+            int lineNum = 5;
+            Assert.Equal(-1, scripts.ProcessAdvancedScript(ref line, ref lineNum));
+            Assert.Equal(5, lineNum);
+        }
+    }
+}
