@@ -492,7 +492,7 @@ namespace PCSCLib
                     // as CLA, INS-P1 from the header and low 16 bits, then length.
                     cur_pos = Convert.ToUInt32(bodyPara.Substring(0, 2) + bodyPara.Substring(4, 4), 0x10);
                     pos = Convert.ToInt32(bodyPara.Substring(8, 2), 0x10);
-                    scriptHead = bodyPara.Substring(0, 2);
+                    scriptHead = bodyPara.Substring(2, 2);
                     tmpPara = bodyPara.Substring(8, 2);
                 }
                 else
