@@ -296,15 +296,19 @@ namespace SecureProc
         #endregion Pulbic function
 
         #region Private Function And Var Define
-        // A transform of m_DesService for one key, cipher mode, IV and direction
+        // A transform for one key, cipher mode, IV and direction, with the padding of
+        // m_DesService. Each has a provider of its own: Mono's transforms follow the Mode their
+        // provider has when they run, and CalMacByDes runs CBC and ECB transforms together.
         private System.Security.Cryptography.ICryptoTransform NewTransform(byte[] key, System.Security.Cryptography.CipherMode mode, byte[] iv, Crypt_Mode cryptMode)
         {
-            m_DesService.Mode = mode;
+            System.Security.Cryptography.DESCryptoServiceProvider des = new System.Security.Cryptography.DESCryptoServiceProvider();
+            des.Mode = mode;
+            des.Padding = m_DesService.Padding;
             if (cryptMode == Crypt_Mode.ENCRYPTION)
             {
-                return m_DesService.CreateEncryptor(key, iv);
+                return des.CreateEncryptor(key, iv);
             }
-            return m_DesService.CreateDecryptor(key, iv);
+            return des.CreateDecryptor(key, iv);
         }
         #endregion Private Function And Var Define
     }
