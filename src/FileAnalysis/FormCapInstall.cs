@@ -113,7 +113,7 @@ namespace FileAnalysis
             }
             Settings.Default.Install_ISD_Name = param.Issuer_Sec_Domain;
             Settings.Default.Install_Privilege = m_tbPrivilege.Text.Trim();
-            Settings.Default.Save();
+            Settings.Default.SaveAll();
         }
     }
 }

@@ -236,7 +236,7 @@ namespace FileAnalysis
             }
             Settings.Default.List_Apdu.Remove(command);
             Settings.Default.List_Apdu.Insert(0, command);
-            Settings.Default.Save();
+            Settings.Default.SaveAll();
             m_cbCommand.Items.Remove(command);
             m_cbCommand.Items.Insert(0, command);
             m_cbCommand.Text = command;
@@ -465,7 +465,7 @@ namespace FileAnalysis
             Text = TXT_TITLE + " - " + path;
             Settings.Default.List_scriptFiles.Remove(path);
             Settings.Default.List_scriptFiles.Insert(0, path);
-            Settings.Default.Save();
+            Settings.Default.SaveAll();
         }
 
         private void SaveFileDialog()
