@@ -55,6 +55,19 @@ namespace FileAnalysis.Tests
             Assert.Contains("script_bad.txt: failed", log.GetReportFileText(null));
         }
 
+        [Fact]
+        public void RepeatCountRunsTheScriptAgain()
+        {
+            FormMain form = new FormMain(new string[0]);
+            form.UI_Access(9, "m_tbEditor.Text", ".SLEEP 1");
+            form.UI_Access(9, "m_apduHelper.RunRepeat", 2);
+            form.RunScriptsThread(new object[] { new[] { ".SLEEP 1" }, "untitled" });
+            ((System.Threading.Thread)form.UI_Access(8, "m_runThread")).Join();
+            string output = Harness.Output(form);
+            Assert.Equal(2, output.Split(new[] { "already sleep1ms" }, System.StringSplitOptions.None).Length - 1);
+            Assert.Equal("Run script(left times): 0", Harness.Status(form));
+        }
+
         private static int Run(AdvanceScripts scripts, string line, int lineNum)
         {
             Assert.Equal(0, scripts.ProcessAdvancedScript(ref line, ref lineNum));
