@@ -1,3 +1,4 @@
+using System.IO;
 using FileAnalysis;
 using PCSCLib;
 using Xunit;
@@ -46,6 +47,22 @@ namespace FileAnalysis.Tests
             Assert.Equal("Command execution success", Harness.Status(form));
             Harness.Command(form, ".RESET 3B00");
             Assert.Equal(SmartCard_Externd.GetScardErrMsg(11), Harness.Status(form));
+        }
+
+        [Fact]
+        public void MemoryMapWritesTheReadsAndVersionPrintsItsFields()
+        {
+            FormMain form = Harness.StartWithAgent();
+            File.Delete("memory.map");
+            string output = Harness.Command(form, ".MEMORYMAP 80B0000010 0 32");
+            Assert.Contains("<= 80B0000010(9000)", output);
+            Assert.Contains("<= 80B0001010(9000)", output);
+            Assert.Equal("000102030405060708090A0B0C0D0E0F\n101112131415161718191A1B1C1D1E1F\n",
+                File.ReadAllText("memory.map").Replace("\r\n", "\n"));
+
+            output = Harness.Command(form, ".VERSION");
+            Assert.Contains("Serial Number: ", output);
+            Assert.Contains("Available Size: ", output);
         }
 
         [Fact]
