@@ -46,7 +46,7 @@ namespace SecureProc
                 m_opMode = System.Security.Cryptography.CipherMode.CBC;
             }
 
-            // We use not standrad function, so check the parameter & key generate prepare at first
+            // Check the key length and prepare the transforms first
             if (m_keyLen == 8)
             {
                 m_encryptor = NewTransform(m_lKey, m_opMode, iv, cryptMode);
