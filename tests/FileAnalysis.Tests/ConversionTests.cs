@@ -113,7 +113,7 @@ namespace FileAnalysis.Tests
             form.UI_Access(9, "m_apduHelper.IGNORE_ERROR", true);
             Harness.Command(form, ".SET-KEY 00 404142434445464748494A4B4C4D4E4F");
             string script = JC_Convert.Cap_To_Scripts_GP(new StringBuilder(new string('A', 600)), InstallParam("CMAC"));
-            form.RunScriptsThread(new object[] { script.Replace("\r", "").Split('\n'), "untitled" });
+            form.RunScriptsThread(new object[] { script.Replace("\r", "").Split('\n'), "gp_install" });
             Assert.Equal(0, form.Thread_Status);
             string output = Harness.Output(form);
             Assert.DoesNotContain("failure", output);
@@ -123,7 +123,7 @@ namespace FileAnalysis.Tests
         [Fact]
         public void IgnoreAppletsDirectiveDropsTheInstallLines()
         {
-            FormMain form = new FormMain(new string[0]);
+            FormMain form = Harness.Window();
             Harness.Command(form, ".SWITCHIGNOREAPPLET 1");
             Struct_Cap_Install_Param param = form.m_formCapInstall.m_Cap_Install_Param;
             Assert.True(param.m_isIgnoreApplets);

@@ -12,6 +12,26 @@ namespace FileAnalysis.Tests
     // The window as the program starts it, linked to a reader agent run in this process.
     static class Harness
     {
+        private static long s_lastSecond;
+
+        // A window as Program.Main opens it. Each window names its temporary log by the second it
+        // opens in, so windows here open in different seconds.
+        public static FormMain Window(params string[] args)
+        {
+            while (Second() <= s_lastSecond)
+            {
+                Thread.Sleep(50);
+            }
+            FormMain form = new FormMain(args);
+            s_lastSecond = Second();
+            return form;
+        }
+
+        private static long Second()
+        {
+            return System.DateTime.Now.Ticks / System.TimeSpan.TicksPerSecond;
+        }
+
         public static FormMain StartWithAgent()
         {
             TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
@@ -31,7 +51,7 @@ namespace FileAnalysis.Tests
             });
             agent.IsBackground = true;
             agent.Start();
-            return new FormMain(new[] { "127.0.0.1:" + port });
+            return Window("127.0.0.1:" + port);
         }
 
         public static ApduHelper Helper(FormMain form)

@@ -68,7 +68,7 @@ namespace FileAnalysis.Tests
         [Fact]
         public void WithoutALinkCardCommandsEndWithTheLinkError()
         {
-            FormMain form = new FormMain(new string[0]);
+            FormMain form = Harness.Window();
             Harness.Command(form, "80CA00CF02");
             Assert.Equal("Not be Initialized", Harness.Status(form));
         }

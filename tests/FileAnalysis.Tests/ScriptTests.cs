@@ -16,7 +16,7 @@ namespace FileAnalysis.Tests
         [Fact]
         public void TypedDirectiveRunsWithoutACard()
         {
-            FormMain form = new FormMain(new string[0]);
+            FormMain form = Harness.Window();
             Assert.Contains("already sleep100ms", Harness.Command(form, ".SLEEP 100"));
             Assert.Contains(".SWITCHIGNOREAPPLET", Harness.Command(form, ".HELP"));
         }
@@ -24,7 +24,7 @@ namespace FileAnalysis.Tests
         [Fact]
         public void ScriptRunWritesItsLogAndAPassedReport()
         {
-            FormMain form = new FormMain(new string[0]);
+            FormMain form = Harness.Window();
             string[] lines = { ".=SETVALUE(N,1)", ".=IF(.=EQUAL(.=GETVALUE(N),1))", ".SLEEP 10", ".STARTWATCH", ".STOPWATCH" };
             string path = ScriptFile("script_ok.txt", lines);
             form.RunScriptsThread(new object[] { lines, path });
@@ -44,7 +44,7 @@ namespace FileAnalysis.Tests
         [Fact]
         public void FailingLineIsListedAndTheRunReportedAsFailed()
         {
-            FormMain form = new FormMain(new string[0]);
+            FormMain form = Harness.Window();
             form.UI_Access(9, "m_apduHelper.IGNORE_ERROR", true);
             string[] lines = { ".SLEEP 1", "80CA00CF02" };
             form.RunScriptsThread(new object[] { lines, ScriptFile("script_bad.txt", lines) });
@@ -58,7 +58,7 @@ namespace FileAnalysis.Tests
         [Fact]
         public void RepeatCountRunsTheScriptAgain()
         {
-            FormMain form = new FormMain(new string[0]);
+            FormMain form = Harness.Window();
             form.UI_Access(9, "m_tbEditor.Text", ".SLEEP 1");
             form.UI_Access(9, "m_apduHelper.RunRepeat", 2);
             form.RunScriptsThread(new object[] { new[] { ".SLEEP 1" }, "untitled" });

@@ -96,7 +96,7 @@ namespace FileAnalysis.Tests
         [Fact]
         public void SetKeyWithOneArgumentPrintsTheWholeKeys()
         {
-            FormMain form = new FormMain(new string[0]);
+            FormMain form = Harness.Window();
             Harness.Command(form, ".SET-KEY 00 " + KEY);
             Assert.Contains(";the Key(" + KEY + "/" + KEY + "/" + KEY + ")", Harness.Command(form, ".SET-KEY 01"));
         }
