@@ -58,11 +58,7 @@ namespace CommNameSpace
         public const Int32  RET_ERR_BUF_OVERFLOW   = -3;        
         public const Int32   RET_ERR_INVOKE_ERROR   = -4;       
         public const Int32  RET_ERR_SOCKET_CLOSED  = -5;        
-        /// <summary>
-        /// Has the same value as RET_ERR_SOCKET_CLOSED, so GetErrorMsg reports a closed socket as a
-        /// timeout.
-        /// </summary>
-        public const Int32  RET_ERR_TIME_OUT   = -5;            
+        public const Int32  RET_ERR_TIME_OUT   = -9;            
 
 
 
@@ -94,6 +90,9 @@ namespace CommNameSpace
                     break;
                 case RET_ERR_INVOKE_ERROR:
                     result = "Invoke Error";
+                    break;
+                case RET_ERR_SOCKET_CLOSED:
+                    result = "Socket is Closed";
                     break;
                 case RET_ERR_TIME_OUT:
                     result = "Function is TimeOut";

@@ -83,7 +83,8 @@ namespace NSCommunication
         //set timeout
         public int SetTimeOut(int timeOut)
         {
-            // A timeout of 0 does not set a duration; it asks a running CommRecv to stop with -5.
+            // A timeout of 0 does not set a duration; it asks a running CommRecv to stop with
+            // RET_ERR_TIME_OUT.
             // It fails if an interrupt is already in progress.
             if (timeOut == 0)// interrupt the waiting receive
             {
@@ -209,7 +210,7 @@ namespace NSCommunication
                     if (m_flagTimeOut == TIMEOUT_TIMEOUT)
                     {
                         m_flagTimeOut = TIMEOUT_WAITING;
-                        ret = -5;
+                        ret = CommNameSpace.CommMacro.RET_ERR_TIME_OUT;
                         break;
                     }
 
@@ -220,7 +221,7 @@ namespace NSCommunication
                     // to wait timeout, return timeout error and interrupt
                     if (timeOut <= 0)
                     {
-                        ret = -5;
+                        ret = CommNameSpace.CommMacro.RET_ERR_TIME_OUT;
                         break;
                     }
 
@@ -392,9 +393,10 @@ namespace NSCommunication
             catch (Exception exc)
             {
                 // On any exception the ring is reset and a type 5 flush is requested, so a
-                // half-read packet is not parsed again.
+                // half-read packet is not parsed again. The socket is taken as closed.
                 m_pkgLen = 0;
                 m_recvOff = 0;
+                m_posProc = 0;
                 m_recvLen = 0;
 
                 // flush reading buffer
@@ -408,7 +410,7 @@ namespace NSCommunication
                 }
 
                 Console.WriteLine("CommRecv: " + exc.Message);
-                ret = -5;
+                ret = CommNameSpace.CommMacro.RET_ERR_SOCKET_CLOSED;
             }
 
             return ret;

@@ -132,7 +132,7 @@ namespace PCSCLib
                 case (int)ERet_Code.Ret_Err_Cmd_Data:
                     return "Response data differs from the expected data";
             }
-            if ((code <= CommMacro.RET_OK) && (code >= CommMacro.RET_ERR_DATA_NOT_FOUND))
+            if ((code <= CommMacro.RET_OK) && (code >= CommMacro.RET_ERR_TIME_OUT))
             {
                 return CommMacro.GetErrorMsg(code);
             }
