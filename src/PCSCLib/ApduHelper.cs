@@ -104,7 +104,7 @@ namespace PCSCLib
         public ApduHelper(FileAnalysis.FormMain mainForm)
         {
             m_sendBuf = new byte[MAX_BUFSIZE];
-            m_recvBuf = new byte[0x106];
+            m_recvBuf = new byte[MAX_BUFSIZE];
             m_respData = new byte[0x106];
             m_respStatus = new byte[0x106];
             m_tmpBys = new byte[0x3e8];
@@ -582,6 +582,7 @@ namespace PCSCLib
                     return;
                 }
                 m_mainForm.UI_Access(5, "Run script(left times): " + (m_repeatTmp - 1));
+                m_repeatTmp = 0;
             }
             if (m_isBatGenCard)
             {
@@ -913,11 +914,14 @@ namespace PCSCLib
                     break;
                 case APDU_INS_GET_STATUS:
                     // GET STATUS replies are gathered into m_tmpBys as records of P1, length and
-                    // data, which .CARD later lists. m_tmpBysLen is never bounded here against the
-                    // buffer's 1000 bytes.
+                    // data, which .CARD later lists. The buffer grows to hold them.
                     len = m_recvLen - 2;
                     if (bHasTranmit && (len > 0))
                     {
+                        if (m_tmpBysLen + 2 + len > m_tmpBys.Length)
+                        {
+                            Array.Resize(ref m_tmpBys, m_tmpBysLen + 2 + len);
+                        }
                         m_tmpBys[m_tmpBysLen++] = m_sendBuf[2];
                         m_tmpBys[m_tmpBysLen++] = (byte)len;
                         ProcCharacter.MemCpy(m_recvBuf, 0, len, m_tmpBys, m_tmpBysLen);
@@ -1603,7 +1607,7 @@ namespace PCSCLib
                     tryCount++;
                     // Each chained reply overwrites the previous status word: recvOff moves past
                     // the data but not past the SW.
-                    recvOff += statusOff;
+                    recvOff = statusOff;
                     if (nextComm != null)
                     {
                         addMessage("<= " + nextComm);
@@ -1633,14 +1637,14 @@ namespace PCSCLib
                         recvLen = 0;
                         break;
                     }
-                    statusOff = recvLen - 2;
-                    if ((m_strRespData != null) && !CompareRespectData(ProcCharacter.ToString(m_recvBuf, 0, recvLen - 2), m_strRespData))
+                    statusOff = recvOff + recvLen - 2;
+                    if ((m_strRespData != null) && !CompareRespectData(ProcCharacter.ToString(m_recvBuf, 0, statusOff), m_strRespData))
                     {
                         iRet = -32766;
                     }
                     // A matching expected status ends the exchange before 61/6C repair. So
                     // "(61XX)" can be checked directly instead of being fetched.
-                    if ((m_strRespStatus != null) && CompareRespectData(ProcCharacter.ToString(m_recvBuf, recvLen - 2, 2), m_strRespStatus))
+                    if ((m_strRespStatus != null) && CompareRespectData(ProcCharacter.ToString(m_recvBuf, statusOff, 2), m_strRespStatus))
                     {
                         break;
                     }
@@ -1736,7 +1740,7 @@ namespace PCSCLib
             AUTO_CALCULATE = (bool)m_mainForm.UI_Access(8, "tsmi_AutoCal.Checked");
             m_mainForm.UI_Access(5, "Please wait while the script is being executed(" + fileName + ")");
             m_mainForm.UI_Access(6, scriptPath);
-            if ((scripts == null) && !IGNORE_ERROR)
+            if (scripts == null)
             {
                 m_mainForm.Thread_Status = 4;
                 return;

@@ -229,7 +229,7 @@ namespace CardAgent
         /// <summary>
         /// The card: its answer to one APDU, status word included.
         /// </summary>
-        byte[] Transmit(byte[] apdu)
+        protected virtual byte[] Transmit(byte[] apdu)
         {
             byte ins = apdu[1];
             if ((ins == 0x50) && (apdu.Length >= 13))

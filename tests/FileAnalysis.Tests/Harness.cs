@@ -32,7 +32,7 @@ namespace FileAnalysis.Tests
             return System.DateTime.Now.Ticks / System.TimeSpan.TicksPerSecond;
         }
 
-        public static FormMain StartWithAgent()
+        public static FormMain StartWithAgent(CardAgent.Agent card = null)
         {
             TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -43,7 +43,7 @@ namespace FileAnalysis.Tests
                 {
                     TcpClient client = listener.AcceptTcpClient();
                     listener.Stop();
-                    new CardAgent.Agent().Serve(client.GetStream());
+                    (card ?? new CardAgent.Agent()).Serve(client.GetStream());
                 }
                 catch (System.Exception)
                 {

@@ -53,6 +53,10 @@ namespace FileAnalysis.Tests
             Assert.Contains("error line: 2", (string)form.UI_Access(8, "m_tbErrors.Text"));
             ApduLog log = (ApduLog)form.UI_Access(8, "m_apduLog");
             Assert.Contains("script_bad.txt: failed", log.GetReportFileText(null));
+
+            form.Thread_Status = 0;
+            Harness.Helper(form).RunScripts(new object[] { null, "none.txt" });
+            Assert.Equal(4, form.Thread_Status);
         }
 
         [Fact]
@@ -65,6 +69,13 @@ namespace FileAnalysis.Tests
             ((System.Threading.Thread)form.UI_Access(8, "m_runThread")).Join();
             string output = Harness.Output(form);
             Assert.Equal(2, output.Split(new[] { "already sleep1ms" }, System.StringSplitOptions.None).Length - 1);
+            Assert.Equal("Run script(left times): 0", Harness.Status(form));
+
+            // A second series runs as many times again.
+            form.RunScriptsThread(new object[] { new[] { ".SLEEP 1" }, "untitled" });
+            ((System.Threading.Thread)form.UI_Access(8, "m_runThread")).Join();
+            output = Harness.Output(form);
+            Assert.Equal(4, output.Split(new[] { "already sleep1ms" }, System.StringSplitOptions.None).Length - 1);
             Assert.Equal("Run script(left times): 0", Harness.Status(form));
         }
 
