@@ -171,8 +171,8 @@ namespace FileAnalysis
             if(File.Exists(scriptFilePath))     
             {
                 // A script under the report root keeps its relative sub-folder inside m_curDir; a
-                // script elsewhere logs directly into m_curDir.
-                if(scriptFilePath.StartsWith(m_relateRootDir))
+                // script elsewhere, or any script while no root is set, logs directly into m_curDir.
+                if((m_relateRootDir.Length > 0) && scriptFilePath.StartsWith(m_relateRootDir))
                 {
                     // Replace removes every occurrence of the root text, not only the prefix.
                     subDir = getParentDir(scriptFilePath.Replace(m_relateRootDir, ""));
@@ -228,13 +228,13 @@ namespace FileAnalysis
                 }
                 m_tmpStream.Write(logBuf, 0, logBuf.Length);
                 m_tmpStream.Flush();
-                // Above 10240000 bytes the temporary log is closed and a new one opened under the
-                // relative ".log" folder rather than m_logRootDir, named by the current second, so
-                // a reopen within the same second appends to the same file.
+                // Above 10240000 bytes the temporary log is closed and a new one opened in
+                // m_logRootDir, named by the current second, so a reopen within the same second
+                // appends to the same file.
                 if (m_tmpStream.Length > 10240000)
                 {
                     m_tmpStream.Close();
-                    m_tmpStream = File.Open(@".log\" + "tmp_" + ApduLog.getLogDateTime(DateTime.Now) + LOG_SUFFIEX,
+                    m_tmpStream = File.Open(m_logRootDir + @"\" + "tmp_" + ApduLog.getLogDateTime(DateTime.Now) + LOG_SUFFIEX,
                                  FileMode.Append, FileAccess.Write, FileShare.Write);
                 }
                 return;
@@ -356,10 +356,14 @@ namespace FileAnalysis
                             byte[] readBuf = new byte[reportFile.Length];
                             reportFile.Read(readBuf, 0, (int)reportFile.Length);
                             text = Encoding.GetEncoding(Encoding_GB2312).GetString(readBuf);
-
+                            reportFile.Close();
                         }
                         catch (Exception)
                         {
+                            if (reportFile != null)
+                            {
+                                reportFile.Close();
+                            }
                             if (m_reportStream != null)
                             {
                                 /// 已经打开 读取文件
@@ -468,9 +472,8 @@ namespace FileAnalysis
             if (i != -1)
             {
                 j = path.LastIndexOf('\\', i - 1);
-                // With only one backslash the name starts at index 0 and j+1 skips the first
-                // character, so "ab\c" gives "b".
-                j = (j == -1) ? 0 : j;
+                // With only one backslash j stays -1 and the name starts at index 0, so "ab\c"
+                // gives "ab".
             }
             if (i == -1)
             {

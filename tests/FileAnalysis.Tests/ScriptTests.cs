@@ -60,6 +60,26 @@ namespace FileAnalysis.Tests
         }
 
         [Fact]
+        public void LogWithoutAReportRootAndPastTheTemporaryLimit()
+        {
+            if (Directory.Exists("log_direct"))
+            {
+                Directory.Delete("log_direct", true);
+            }
+            ApduLog log = new ApduLog(".\\log_direct");
+            log.SetLogRootDir("run");
+            log.StartLogFile(ScriptFile("script_direct.txt", new[] { ".SLEEP 1" }));
+            log.StopLogFile(ApduLog.STOP_LEVEL_2);
+            Assert.Contains("Report File", log.GetReportFileText("run"));
+            string report = Directory.GetFiles("log_direct", "Report_*.report", SearchOption.AllDirectories)[0];
+            File.Open(report, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Close();
+
+            log.WriteToLog(new string('A', 10240001));
+            log.WriteToLog("after the limit");
+            log.StopLogFile(ApduLog.STOP_LEVEL_3);
+        }
+
+        [Fact]
         public void RepeatCountRunsTheScriptAgain()
         {
             FormMain form = Harness.Window();
@@ -93,11 +113,12 @@ namespace FileAnalysis.Tests
             Assert.Equal(4, Run(scripts, ".=GOTO(L)", 7));
 
             Run(scripts, ".=SETVALUE(X,1)", 0);
-            // A forward GOTO also steps over the line after it.
-            Assert.Equal(3, Run(scripts, ".=GOTO(M)", 1));
-            Assert.Equal(4, Run(scripts, ".=SETVALUE(X,2)", 3));
-            Assert.Equal(5, Run(scripts, ".=SETLABEL(M)", 4));
-            Assert.Equal(7, Run(scripts, ".=IF(.=EQUAL(.=GETVALUE(X),2))", 5));
+            Assert.Equal(2, Run(scripts, ".=GOTO(N)", 1));
+            Assert.Equal(3, Run(scripts, ".=SETLABEL(N)", 2));
+            Assert.Equal(4, Run(scripts, ".=GOTO(M)", 3));
+            Assert.Equal(5, Run(scripts, ".=SETVALUE(X,2)", 4));
+            Assert.Equal(6, Run(scripts, ".=SETLABEL(M)", 5));
+            Assert.Equal(8, Run(scripts, ".=IF(.=EQUAL(.=GETVALUE(X),2))", 6));
         }
 
         [Fact]
@@ -106,11 +127,21 @@ namespace FileAnalysis.Tests
             AdvanceScripts scripts = new AdvanceScripts();
             Assert.Equal(2, Run(scripts, ".=IF(.=GREATER(1,2))", 0));
             Assert.Equal(1, Run(scripts, ".=IF(.=GREATER(2,1))", 0));
+            Assert.Equal(1, Run(scripts, ".=IF(.=GREATER(10,9))", 0));
+            Assert.Equal(1, Run(scripts, ".=GREATEREQUAL(1,2)", 0));
+
+            string text = ".=STRINGADD(.=GETVALUE(S),c)";
+            int textLine = 0;
+            Run(scripts, ".=SETVALUE(S,\"Ab\")", 0);
+            Assert.Equal(0, scripts.ProcessAdvancedScript(ref text, ref textLine));
+            Assert.Equal("Abc", text);
 
             string line = ".=NOSUCH(1)";
             int lineNum = 5;
             Assert.Equal(-1, scripts.ProcessAdvancedScript(ref line, ref lineNum));
             Assert.Equal(5, lineNum);
+            line = ".=IF(.=GETVALUE(NOSUCH))";
+            Assert.Equal(-1, scripts.ProcessAdvancedScript(ref line, ref lineNum));
         }
     }
 }

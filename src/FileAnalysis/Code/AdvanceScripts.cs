@@ -75,9 +75,8 @@ namespace FileAnalysis.Code
 
             string procUp = proc.ToUpper();
 
-            // Searched on the upper-cased copy, so the prefix is matched regardless of case; every
-            // later index is also taken from procUp, so parameter text reaching the functions is
-            // upper-case.
+            // Searched on the upper-cased copy, so the prefix and the function name are matched
+            // regardless of case; the parameters are taken from the line as written.
             int pos = procUp.IndexOf(STR_ADVANCED_SCRIPT_START);
             int posParamStart = 0;
             int posParamStop = 0;
@@ -116,7 +115,7 @@ namespace FileAnalysis.Code
                 if (posParamStop >= 0)
                 {
                     posParamStart++;
-                    funcParm = procUp.Substring(posParamStart, posParamStop - posParamStart).Trim();
+                    funcParm = proc.Substring(posParamStart, posParamStop - posParamStart).Trim();
 
                     int posSearch = funcParm.IndexOf('(');
 
@@ -191,8 +190,11 @@ namespace FileAnalysis.Code
                                 }
                                 //get value
                                 TVaribleUnit varibleUnit = GetVal(parms[0]);
-                                // GetVal returns null for an unknown name, so reading an undefined
-                                // variable throws here.
+                                // GetVal returns null for an unknown name, which is an error.
+                                if (varibleUnit == null)
+                                {
+                                    return -1;
+                                }
                                 advaceScriptStr = varibleUnit.m_varValue;
                             }
                             break;
@@ -251,9 +253,7 @@ namespace FileAnalysis.Code
                                     return -1;
                                 }
 
-                                // Ordinal string comparison through CompareTo, not numeric: "9"
-                                // compares greater than "10".
-                                advaceScriptStr = (parms[0].CompareTo(parms[1]) > 0) ? "1" : "0";
+                                advaceScriptStr = (CompareValues(parms[0], parms[1]) > 0) ? "1" : "0";
                             }
                             break;
 
@@ -265,14 +265,7 @@ namespace FileAnalysis.Code
                                     return -1;
                                 }
 
-                                advaceScriptStr = (parms[0].CompareTo(parms[1]) >= 0) ? "1" : "0";
-
-                                // Unlike GREATER and EQUAL, a top-level GREATEREQUAL also skips
-                                // the next line.
-                                if (m_invokeLevel == 0)
-                                {
-                                    lineNum++;
-                                }
+                                advaceScriptStr = (CompareValues(parms[0], parms[1]) >= 0) ? "1" : "0";
                             }
                             break;
 
@@ -307,7 +300,6 @@ namespace FileAnalysis.Code
                                 {
                                     //if not found, set global
                                     m_isInGotoProcess = parms[0];
-                                    lineNum++;
                                 }
                             }
                             break;
@@ -520,13 +512,24 @@ namespace FileAnalysis.Code
             return labelUnit;
         }
 
+        // Whole numbers compare by value, so "9" is less than "10"; other text compares as strings.
+        private static int CompareValues(string left, string right)
+        {
+            int leftNum, rightNum;
+            if (int.TryParse(left, out leftNum) && int.TryParse(right, out rightNum))
+            {
+                return leftNum.CompareTo(rightNum);
+            }
+            return left.CompareTo(right);
+        }
+
         //get message
         public string GetMessage()
         {
             string retStr = null;
             if (m_strBuilder.Length > 0)
             {
-                 m_strBuilder.ToString();
+                 retStr = m_strBuilder.ToString();
             }
             m_strBuilder.Length = 0;
 
