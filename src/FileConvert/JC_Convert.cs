@@ -321,7 +321,7 @@ namespace FileConvert
                 {
                     continue;
                 }
-                else if ((strTemp)[3] != TXT_APDU_INS_STORE_DATA)
+                else if ((strTemp.Length < 4) || ((strTemp)[3] != TXT_APDU_INS_STORE_DATA))
                 {//delete the response field, maintain only the command field with data
                     continue;
                 }
@@ -363,7 +363,7 @@ namespace FileConvert
         public static string Data_To_TlvLike(string src)
         {
             byte[] srcBuffer;
-            int index, length, length1, count, tag;
+            int index, length, length1, count, tag, first;
             StringBuilder descBuilder;
             StringBuilder blankBuilder = new StringBuilder("\r\n ");
 
@@ -406,6 +406,7 @@ namespace FileConvert
                 else
                 {
                     length1 = 0;
+                    first = srcBuffer[index];
                     // A tag whose low five bits are all set continues into following bytes while
                     // bit 8 of each byte is set, as in BER-TLV. Any other tag is a single byte.
                     if (((int)srcBuffer[index] & TLV_T_B1_b51_MASK_SUBBYTES) == ((int)TLV_T_B1_b51_SUBBYTES))//according to the first byte to check the tag length
@@ -458,16 +459,19 @@ namespace FileConvert
                         length = length + 1;
                     }
 
-                    // Each following TLV is indented one more space. The continue goes on into the
-                    // value without skipping it, so value bytes are parsed as nested TLVs.
-                    blankBuilder.Append(TXT_SPLIT_SPACE);
-                    descBuilder.Insert(length, blankBuilder);
-                    length = length + blankBuilder.Length;
-                    continue;
+                    // A constructed tag's value holds nested TLVs: each following TLV is indented
+                    // one more space and the value is parsed on. A primitive value is skipped below.
+                    if ((first & 0x20) == 0x20)
+                    {
+                        blankBuilder.Append(TXT_SPLIT_SPACE);
+                        descBuilder.Insert(length, blankBuilder);
+                        length = length + blankBuilder.Length;
+                        continue;
+                    }
                 }
 
-                // Only the prefixed form reaches this point. Its value is skipped whole, and the
-                // text offset moves by two characters per byte.
+                // The prefixed form and primitive tags reach this point. The value is skipped
+                // whole, and the text offset moves by two characters per byte.
                 length = length + (tag << 1);
                 index += tag;
                 try
@@ -756,6 +760,7 @@ namespace FileConvert
                         index = index + 8;
                         srcBuilder.Insert(index, "\r\n\r\n\r\n");
                         index += 6;
+                        status = ZIP_STATUS_INVALID;
                     }
                     else if (((tag[0] == '0') && (((tag[1] >= '1') && (tag[1] <= '9')) || ((tag[1] >= 'A') && (tag[1] <= 'C')))))
                     {
@@ -1803,6 +1808,10 @@ namespace FileConvert
                         }
                     }
 
+                    if (strTemp2 == null)
+                    {
+                        return strList.ToArray();
+                    }
                     strList.Add(
                         "80E400" +
                         j.ToString("X2") +
@@ -1911,7 +1920,12 @@ namespace FileConvert
                     }
 
                     // The first AID read last is prepended, so it comes first in the data. Null
-                    // when none was given.
+                    // when none was given after the parameters, which is an error.
+                    if (temp == null)
+                    {
+                        s_errorMsg = "install too few parameters";
+                        return null;
+                    }
                     command.Insert(0, (temp.Length >> 1).ToString("X2") + temp);
 
                     i = command.Length;

@@ -29,20 +29,13 @@ namespace MyUtil
             // as a count once sOffset is above zero.
             for (; i < sLen; i++)
             {
-                // A character listed in ignoreChs is copied through unconverted and also takes up
-                // one nibble slot. Two of them in a row clear the slot, so "\r\n" between byte
-                // pairs leaves the pairing unchanged. ignoreChs is upper-cased, so a lower-case
-                // letter in src never matches it.
+                // A character listed in ignoreChs is copied through unconverted and takes up no
+                // nibble slot, so a line break between or inside byte pairs leaves the pairing
+                // unchanged. ignoreChs is upper-cased, so a lower-case letter in src never matches
+                // it.
                 if (ignoreChs.IndexOf(src[i]) > -1)
                 {
                     des[j++] = src[i];
-                    cBuf[cBufOffset++] = (char)0;
-                    filterLen++;
-                    if (filterLen == 2)
-                    {
-                        cBufOffset = 0;
-                        filterLen = 0;
-                    }
                 }
                 //0~9
                 else if ((src[i] >= 48) && (src[i] <= 57))
@@ -97,13 +90,6 @@ namespace MyUtil
                 if (ignoreChs.IndexOf(src[i]) > -1)
                 {
                     des[j++] = (byte)src[i];
-                    cBuf[cBufOffset++] = (byte)0;
-                    filterLen++;
-                    if (filterLen == 2)
-                    {
-                        cBufOffset = 0;
-                        filterLen = 0;
-                    }
                 }
                 //0~9
                 else if ((src[i] >= 48) && (src[i] <= 57))
@@ -247,7 +233,8 @@ namespace MyUtil
         public static string ToString(char[] src, int sOffset)
         {
             StringBuilder sb = new StringBuilder(new string(src));
-            // The text runs up to the first zero char. src must contain one, or indexing runs past
+            int start = sOffset;
+            // The text runs from sOffset up to the first zero char. src must contain one, or indexing runs past
             // the end of the array.
             for (; src[sOffset] != 0x00; sOffset++)
             {
@@ -259,7 +246,7 @@ namespace MyUtil
             // Cuts the copy at the terminator. Because sb starts from the whole array, the
             // positions line up with src.
             sb.Length = sOffset;
-            return sb.ToString();
+            return sb.ToString(start, sOffset - start);
         }
 
         public static string ToStrHex(string src)

@@ -60,7 +60,7 @@ namespace MyUtil
                     // the unparsed tail from that point.
                     num3 = num1 = num2;
                     // 获取连续的DummyBytes,
-                    while (buff[num2] == 0x00 || buff[num2] == 0xFF)
+                    while (num2 < buffLen && (buff[num2] == 0x00 || buff[num2] == 0xFF))
                     {
                         num2++;
                     }
@@ -70,18 +70,23 @@ namespace MyUtil
                         length = num2 - num1;
                         element1 = new TLVElement(parent);
                         element1.TagStr = TAG_SPECIAL;
-                        // LenStr starts as "00", so the later += appends to it. For 200 filler
-                        // bytes the result is "81" then "C8".
+                        // For 200 filler bytes the result is "81" then "C8"; for 5 it is "05".
+                        element1.LenStr = "";
                         if (length > 0x7f && length <= 0xff)
                             element1.LenStr = "81";
 
-                        element1.LenStr += length.ToString("X2");
+                        element1.LenStr += length.ToString(length > 0xff ? "X4" : "X2");
                         if (length > 0xff)
                             element1.LenStr = "8" + (element1.LenStr.Length >> 1).ToString(("X1")) + element1.LenStr;
 
                         length = length << 1;
                         element1.ValueStr = input.Substring(num1 << 1, length);
                         s_tlvs.Add(element1);
+                    }
+                    // Filler at the end of input ends the parse.
+                    if (num2 == buffLen)
+                    {
+                        break;
                     }
 
                     element1 = new TLVElement(parent);
@@ -110,7 +115,7 @@ namespace MyUtil
                     if (length > 8)
                     {
                         Console.WriteLine("tlv parse failure:\r\n\t TAG bytes of this length are not supported: " + buff[num2].ToString("X2"));
-                        throw new System.OutOfMemoryException("I take the initiative to throw exception");
+                        throw new System.ArgumentOutOfRangeException("input", "I take the initiative to throw exception");
                     }
                     element1.TagStr = input.Substring(num1 << 1, length);
 
@@ -123,7 +128,7 @@ namespace MyUtil
                         if (length > 5)
                         {
                             Console.WriteLine("tlv parse failure:\r\n\t LEN bytes of this length are not supported: " + buff[num2].ToString("X2"));
-                            throw new System.OutOfMemoryException("I take the initiative to throw exception");
+                            throw new System.ArgumentOutOfRangeException("input", "I take the initiative to throw exception");
                         }
                     }
                     else
@@ -263,8 +268,7 @@ namespace MyUtil
         private string m_tag_str;
         private string m_val_str;
         /// <summary>
-        /// Starts as "00" so that appending to it, as the filler-byte length code in parseTLV does,
-        /// keeps that prefix.
+        /// Starts as "00", a length of zero.
         /// </summary>
         private string m_len_str = "00";
         private byte[] m_val_bys;

@@ -28,7 +28,7 @@ namespace FileAnalysis.Tests
         [Fact]
         public void DataIsLaidOutAsTlv()
         {
-            Assert.Equal("6F 08 \r\n  84 02 \r\n   01 0299 021122", JC_Convert.Data_To_TlvLike("6F088402010299021122"));
+            Assert.Equal("6F 08 \r\n  84 02 0102\r\n  99 02 1122\r\n  ", JC_Convert.Data_To_TlvLike("6F088402010299021122"));
             Assert.Null(JC_Convert.Data_To_TlvLike("6F0"));
         }
 
@@ -66,6 +66,17 @@ namespace FileAnalysis.Tests
             Assert.Contains("\r\n02 0003 010203\r\n", layout);
             Assert.Contains("504B0506 ", layout);
             Assert.Null(JC_Convert.Cap_To_Analysis("504"));
+
+            // The last entry deflated, its size in a data descriptor, then the central directory.
+            string name = ProcCharacter.ToStrHex("cap/C.cap");
+            string zip = "504B0304" + "1400" + "0800" + "0800" + "0000" + "0000" + "00000000" + "00000000" + "00000000" + Le(name.Length / 2, 2) + "0000" + name
+                + "0102030405" + "504B0708" + "00000000" + "05000000" + "05000000"
+                + "504B0102" + "1400" + "1400" + "0800" + "0800" + "00000000" + "00000000" + "05000000" + "05000000" + Le(name.Length / 2, 2) + "0000"
+                + "0000" + "0000" + "0000" + "00000000" + "00000000" + name
+                + "504B0506" + "0000" + "0000" + "0100" + "0100" + Le(46 + name.Length / 2, 4) + Le(30 + name.Length / 2 + 21, 4) + "0000";
+            layout = JC_Convert.Cap_To_Analysis(zip);
+            Assert.Contains("504B0708 ", layout);
+            Assert.Contains("504B0506 ", layout);
         }
 
         [Fact]
@@ -159,6 +170,19 @@ namespace FileAnalysis.Tests
             Assert.Equal("18\r\nB97A\r\n", JC_Convert.ByteCode_Analysis("18B97A").Replace("\r\n", "\n").Replace("\n", "\r\n"));
             Assert.Null(JC_Convert.ByteCode_Analysis("181"));
             Assert.Null(JC_Convert.ByteCode_Analysis("18G1"));
+        }
+
+        [Fact]
+        public void TlvFillerAtTheEndAndLineBreaksInHexText()
+        {
+            TLVElement[] tlvs = TLVHelper.getTLVs("6F038401AA0000", TLVHelper.MODE_TLV_ALL);
+            Assert.Equal(new[] { "6F", "84", TLVHelper.TAG_SPECIAL }, System.Array.ConvertAll(tlvs, t => t.TagStr));
+            Assert.Equal("AA", tlvs[1].ValueStr);
+            Assert.Equal("0000", tlvs[2].ValueStr);
+
+            byte[] bytes = new byte[4];
+            Assert.Equal(3, ProcCharacter.ToBytes("4F\n50", bytes, 0));
+            Assert.Equal(new byte[] { 0x4F, 0x0A, 0x50, 0 }, bytes);
         }
 
         [Fact]
