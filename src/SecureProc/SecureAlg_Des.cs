@@ -118,6 +118,8 @@ namespace SecureProc
                 }
                 else
                 {
+                    // The ciphertext block before the current one, kept for decryption in place
+                    byte[] chain = new byte[8];
                     for (int i = 0; i < sLen; i += 8)
                     {
                         // Preare data for xor or copy
@@ -150,8 +152,9 @@ namespace SecureProc
                             }
                             else
                             {
-                                MyUtil.ProcCharacter.MemXor(src, sOff - 8, 8, m_tmpBy, 0);
+                                MyUtil.ProcCharacter.MemXor(chain, 0, 8, m_tmpBy, 0);
                             }
+                            MyUtil.ProcCharacter.MemCpy(src, sOff, 8, chain, 0);
                         }
 
                         // Copy back to destination
@@ -229,6 +232,7 @@ namespace SecureProc
 
                 // Work whth temp buffer from now on
                 src = m_tmpBy;
+                sOff = 0;
             }
             else
             {

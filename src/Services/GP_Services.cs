@@ -171,8 +171,15 @@ namespace Services
                     break;        //版本一样
                 }
             }
-            // A new set is sized from keyLen, but a set that already exists keeps its size, so a
-            // longer keyLen than before would run past its end.
+            // A new set is sized from keyLen; a set that already exists and is too short for
+            // keyLen is replaced, in its place in the list, by one of the new size.
+            if ((null != keyArray) && (keyArray.Length < keyLen + 2))
+            {
+                byte[] longer = new byte[keyLen + 2];
+                longer[KEY_POS_VERSION] = version;
+                m_Keys_Base[m_Keys_Base.IndexOf(keyArray)] = longer;
+                keyArray = longer;
+            }
             if (null == keyArray)            //没找到
             {
                 keyArray = new byte[keyLen + 2];
@@ -454,9 +461,8 @@ namespace Services
             byte[] sessionKey;
             if (Cmac)
             {
-                // Changes the caller's buffer, not the copy, and always at index 0 even when sOff
-                // is not 0.
-                src[0] &= (byte)0xFC;     //清除前两位，以表示非加密安全机制
+                // Changes the caller's buffer, not the copy, at the class byte.
+                src[sOff] &= (byte)0xFC;     //清除前两位，以表示非加密安全机制
                 sessionKey = m_Key_CMac_Session;
             }
             else
@@ -470,8 +476,7 @@ namespace Services
             }
 
             m_secureProc.SetKey(sessionKey, KEY_SESSION_POS_VALUE, sessionKey[KEY_SESSION_POS_LENGTH]);
-            // After this copy the data starts at 0 in scratch, but sOff is still passed to the MAC
-            // call below.
+            // After this copy the data starts at 0 in scratch.
             ProcCharacter.MemCpy(src, sOff, sLen, m_tmpBys, 0);
             src = m_tmpBys;
             src[sLen] = (byte)0x80;
@@ -479,7 +484,7 @@ namespace Services
 
             // The MAC uses the current IV, so every command MAC depends on the one before it in
             // the session.
-            m_secureProc.CalMacByDes(src, sOff, sLen, IV, des, dOff);
+            m_secureProc.CalMacByDes(src, 0, sLen, IV, des, dOff);
 
             // Encrypts the new MAC with the first 8 bytes of the session key only and keeps it as
             // the IV for the next MAC.
@@ -638,13 +643,11 @@ namespace Services
                                 sb.Append("Card Manager AID".PadRight(22, ' ') + ": ");
                                 // Value layout for tag 80: AID length, AID, life cycle byte,
                                 // privilege byte.
-                                sb.Append(ProcCharacter.ToString(tlv.ValueBys, 1 + tlv.ValueOffset, tlv.ValueBys[0]));
-                                ProcCharacter.MemCpy(tlv.ValueBys, 1 + tlv.ValueOffset, tlv.ValueBys[0], tmp, 0);
-                                sb.AppendLine(" \t\"" + ProcCharacter.ToStringCandDisplay(tmp, 0, tlv.ValueBys[0]) + "\" ");
+                                sb.Append(ProcCharacter.ToString(tlv.ValueBys, 1 + tlv.ValueOffset, tlv.ValueBys[tlv.ValueOffset]));
+                                ProcCharacter.MemCpy(tlv.ValueBys, 1 + tlv.ValueOffset, tlv.ValueBys[tlv.ValueOffset], tmp, 0);
+                                sb.AppendLine(" \t\"" + ProcCharacter.ToStringCandDisplay(tmp, 0, tlv.ValueBys[tlv.ValueOffset]) + "\" ");
 
-                                // The ValueBys[0] reads above do not add ValueOffset, so they are
-                                // only right when the value starts at 0.
-                                offset = 1 + tlv.ValueOffset + tlv.ValueBys[0];
+                                offset = 1 + tlv.ValueOffset + tlv.ValueBys[tlv.ValueOffset];
                                 sb.Append("Card Manager AID".PadRight(22, ' ') + ": ");
                                 sb.AppendLine(ShowLifeCycle(LCS_CARD, tlv.ValueBys[offset]));
                                 offset++;
@@ -658,8 +661,8 @@ namespace Services
                             {//应用
                                 offset = tlv.ValueOffset;
                                 // Each entry is AID length, AID, life cycle, privilege; the loop
-                                // stops once the offset reaches LenI.
-                                while (offset < tlv.LenI)
+                                // stops once the offset reaches the end of the value.
+                                while (offset < tlv.ValueOffset + tlv.LenI)
                                 {
                                     s1 = offset;
                                     sb.Append("  Application: ");
@@ -679,7 +682,7 @@ namespace Services
                         case 0x20:
                             {//仅被加载的Load File decription
                                 offset = tlv.ValueOffset;
-                                while (offset < tlv.LenI)
+                                while (offset < tlv.ValueOffset + tlv.LenI)
                                 {
                                     s1 = offset;
                                     sb.Append("  Load File".PadRight(13, ' ') + ": ");
@@ -700,7 +703,7 @@ namespace Services
                         case 0x10:
                             {//被加载的load file包含module
                                 offset = tlv.ValueOffset;
-                                while (offset < tlv.LenI)
+                                while (offset < tlv.ValueOffset + tlv.LenI)
                                 {
                                     s1 = offset;
                                     sb.Append("  Load File".PadRight(13, ' ') + ": ");

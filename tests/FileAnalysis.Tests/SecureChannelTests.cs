@@ -41,6 +41,18 @@ namespace FileAnalysis.Tests
             byte[] mac = new byte[8];
             Assert.Equal(8, des.CalMacByDes(ProcCharacter.ToBytes("0102030405060708090A0B0C0D"), 0, 13, new byte[8], mac, 0));
             Assert.Equal("033446FB88D758E3", ProcCharacter.ToString(mac, 0, 8));
+            des.CalMacByDes(ProcCharacter.ToBytes("FF0102030405060708090A0B0C0D"), 1, 13, new byte[8], mac, 0);
+            Assert.Equal("033446FB88D758E3", ProcCharacter.ToString(mac, 0, 8));
+        }
+
+        [Fact]
+        public void TripleDesCbcDecryptsInPlace()
+        {
+            SecureAlg_Des des = new SecureAlg_Des();
+            des.SetKey(ProcCharacter.ToBytes(KEY), 0, 16);
+            byte[] buffer = ProcCharacter.ToBytes("1F539F382AF37953D0BF34BBE0C6E6F5");
+            des.DesCrypto(buffer, 0, 16, buffer, 0, ProcCharacter.ToBytes("1122334455667788"), Crypt_Mode.DECRYPTION);
+            Assert.Equal(DATA, ProcCharacter.ToString(buffer, 0, 16));
         }
 
         private static GP_Services Session()
@@ -50,6 +62,18 @@ namespace FileAnalysis.Tests
             Assert.True(gp.SetKey(0, 16, keys, 0, keys.Length));
             Assert.True(gp.GenAuthSessionKey(0, 1, null, 0));
             return gp;
+        }
+
+        [Fact]
+        public void KeySetIsReplacedByLongerKeys()
+        {
+            GP_Services gp = GP_Services.GetInstance(true);
+            string key24 = KEY + "5051525354555657";
+            byte[] keys = ProcCharacter.ToBytes(KEY + KEY + KEY);
+            Assert.True(gp.SetKey(7, 16, keys, 0, keys.Length));
+            keys = ProcCharacter.ToBytes(key24 + key24 + key24);
+            Assert.True(gp.SetKey(7, 24, keys, 0, keys.Length));
+            Assert.Equal(key24, ProcCharacter.ToString(gp.GetKeyByVersion(7, null, 0)[2], 0, 24));
         }
 
         [Fact]
@@ -73,6 +97,13 @@ namespace FileAnalysis.Tests
             Assert.Equal("C5AC5C3FB3A6AB75", ProcCharacter.ToString(mac, 0, 8));
             Assert.True(gp.CalMAC(command, 0, 5, mac, 0, true));
             Assert.Equal("0C7CE1C2BFB86E8D", ProcCharacter.ToString(mac, 0, 8));
+
+            // The same first command behind another byte
+            gp = Session();
+            command = ProcCharacter.ToBytes("FF8480000000");
+            Assert.True(gp.CalMAC(command, 1, 5, mac, 0, true));
+            Assert.Equal("C5AC5C3FB3A6AB75", ProcCharacter.ToString(mac, 0, 8));
+            Assert.Equal(0xFF, command[0]);
         }
 
         [Fact]
