@@ -12,8 +12,7 @@ namespace MyUtil
         public static int ToBytes(char[] src, int sOffset, int sLen, char[] des, int dOffset, string ignoreChs)
         {
             char[] cBuf = new char[2];
-            int i, j, cBufOffset, filterLen;
-            filterLen = 0;
+            int i, j, cBufOffset;
             if (ignoreChs == null)
             {
                 ignoreChs = "";
@@ -61,7 +60,6 @@ namespace MyUtil
                     // Two nibbles make one output char, e.g. "4F" gives 4 << 4 | 15 = 0x4F.
                     des[j++] = (char)(cBuf[0] << 4 | (cBuf[1] & 0xF));
                     cBufOffset = 0;
-                    filterLen = 0;
                 }
             }
             // Returns the number of slots written, counting both converted bytes and copied
@@ -72,8 +70,7 @@ namespace MyUtil
         public static int ToBytes(char[] src, int sOffset, int sLen, byte[] des, int dOffset, string ignoreChs)
         {
             byte[] cBuf = new byte[2];
-            int i, j, cBufOffset, filterLen;
-            filterLen = 0;
+            int i, j, cBufOffset;
             if (ignoreChs == null)
             {
                 ignoreChs = "";
@@ -114,7 +111,6 @@ namespace MyUtil
                     // | 0x03 = 0xA3.
                     des[j++] = (byte)(((cBuf[0] << 4) & 0xF0) | (cBuf[1] & 0x0F));
                     cBufOffset = 0;
-                    filterLen = 0;
                 }
             }
             return j - dOffset;
