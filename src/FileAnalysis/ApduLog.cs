@@ -171,7 +171,8 @@ namespace FileAnalysis
             if(File.Exists(scriptFilePath))     
             {
                 // A script under the report root keeps its relative sub-folder inside m_curDir; a
-                // script elsewhere, or any script while no root is set, logs directly into m_curDir.
+                // script elsewhere, or any script while no root is set, logs directly into
+                // m_curDir.
                 if((m_relateRootDir.Length > 0) && scriptFilePath.StartsWith(m_relateRootDir))
                 {
                     // Replace removes every occurrence of the root text, not only the prefix.

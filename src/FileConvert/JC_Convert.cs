@@ -460,7 +460,8 @@ namespace FileConvert
                     }
 
                     // A constructed tag's value holds nested TLVs: each following TLV is indented
-                    // one more space and the value is parsed on. A primitive value is skipped below.
+                    // one more space and the value is parsed on. A primitive value is skipped
+                    // below.
                     if ((first & 0x20) == 0x20)
                     {
                         blankBuilder.Append(TXT_SPLIT_SPACE);

@@ -230,8 +230,8 @@ namespace MyUtil
         {
             StringBuilder sb = new StringBuilder(new string(src));
             int start = sOffset;
-            // The text runs from sOffset up to the first zero char. src must contain one, or indexing runs past
-            // the end of the array.
+            // The text runs from sOffset up to the first zero char. src must contain one, or
+            // indexing runs past the end of the array.
             for (; src[sOffset] != 0x00; sOffset++)
             {
                 if ((src[sOffset] < 0x21) || (src[sOffset] > 0x7E))
