@@ -35,7 +35,7 @@ namespace MyUtil
         {
             s_tlvs.Clear();
             parseTLV(null, input, mode);
-            return (TLVElement[])s_tlvs.ToArray();
+            return s_tlvs.ToArray();
         }
         /// <summary>
         /// Walks input as hex, two characters per byte, so every byte offset is shifted left by one
@@ -44,90 +44,90 @@ namespace MyUtil
         /// </summary>
         private static bool parseTLV(TLVElement parent, string input, int mode)
         {
-            TLVElement element1 = null;
-            int num1 = 0;
-            int num2 = 0;
-            int num3 = 0;
+            TLVElement element = null;
+            int fieldStart = 0;
+            int pos = 0;
+            int elementStart = 0;
             try
             {
                 int length = 0;
                 byte[] buff = ProcCharacter.ToBytes(input);
                 int buffLen = buff.Length;
                 bool isConstructed = false;
-                while (num2 < buffLen)
+                while (pos < buffLen)
                 {
-                    // num3 marks where the current element began, so the catch handlers can save
-                    // the unparsed tail from that point.
-                    num3 = num1 = num2;
+                    // elementStart marks where the current element began, so the catch handlers can
+                    // save the unparsed tail from that point.
+                    elementStart = fieldStart = pos;
                     // 获取连续的DummyBytes,
-                    while (num2 < buffLen && (buff[num2] == 0x00 || buff[num2] == 0xFF))
+                    while (pos < buffLen && (buff[pos] == 0x00 || buff[pos] == 0xFF))
                     {
-                        num2++;
+                        pos++;
                     }
                     // 存储DummyBytes的内容
-                    if (num1 < num2)
+                    if (fieldStart < pos)
                     {
-                        length = num2 - num1;
-                        element1 = new TLVElement(parent);
-                        element1.TagStr = TAG_SPECIAL;
+                        length = pos - fieldStart;
+                        element = new TLVElement(parent);
+                        element.TagStr = TAG_SPECIAL;
                         // For 200 filler bytes the result is "81" then "C8"; for 5 it is "05".
-                        element1.LenStr = "";
+                        element.LenStr = "";
                         if (length > 0x7f && length <= 0xff)
-                            element1.LenStr = "81";
+                            element.LenStr = "81";
 
-                        element1.LenStr += length.ToString(length > 0xff ? "X4" : "X2");
+                        element.LenStr += length.ToString(length > 0xff ? "X4" : "X2");
                         if (length > 0xff)
-                            element1.LenStr = "8" + (element1.LenStr.Length >> 1).ToString(("X1")) + element1.LenStr;
+                            element.LenStr = "8" + (element.LenStr.Length >> 1).ToString(("X1")) + element.LenStr;
 
                         length = length << 1;
-                        element1.ValueStr = input.Substring(num1 << 1, length);
-                        s_tlvs.Add(element1);
+                        element.ValueStr = input.Substring(fieldStart << 1, length);
+                        s_tlvs.Add(element);
                     }
                     // Filler at the end of input ends the parse.
-                    if (num2 == buffLen)
+                    if (pos == buffLen)
                     {
                         break;
                     }
 
-                    element1 = new TLVElement(parent);
-                    num3 = num1 = num2;
+                    element = new TLVElement(parent);
+                    elementStart = fieldStart = pos;
                     // EMV 4.3, Book 3, P128, TAG分为primitive 和 constructed
-                    if ((buff[num2] & TAG0_BIT5_CONSTRUCTED) == TAG0_BIT5_CONSTRUCTED)
+                    if ((buff[pos] & TAG0_BIT5_CONSTRUCTED) == TAG0_BIT5_CONSTRUCTED)
                         isConstructed = true;
                     else
                         isConstructed = false;
 
                     // A first byte with low five bits 0x1F means more tag bytes follow. Each
                     // following byte with bit 7 set continues the tag.
-                    if ((buff[num2] & TAG0_BIT4_0_SUBSEQUENT) == TAG0_BIT4_0_SUBSEQUENT)
+                    if ((buff[pos] & TAG0_BIT4_0_SUBSEQUENT) == TAG0_BIT4_0_SUBSEQUENT)
                     {
                         // check if it has subsequent TAG
-                        num2++;
-                        while ((buff[num2] & 0x80) == 0x80)
+                        pos++;
+                        while ((buff[pos] & TAG1_BIT7_SUBSEQUENT) == TAG1_BIT7_SUBSEQUENT)
                         {
-                            num2++;
+                            pos++;
                         }
                     }
-                    num2++;
-                    length = (num2 - num1) << 1;
+                    pos++;
+                    length = (pos - fieldStart) << 1;
                     // length counts hex characters here, so at most four tag bytes are accepted.
                     // For example, 9F 1F 7F is three bytes and six characters.
                     if (length > 8)
                     {
-                        Console.WriteLine("tlv parse failure:\r\n\t TAG bytes of this length are not supported: " + buff[num2].ToString("X2"));
+                        Console.WriteLine("tlv parse failure:\r\n\t TAG bytes of this length are not supported: " + buff[pos].ToString("X2"));
                         throw new System.ArgumentOutOfRangeException("input", "I take the initiative to throw exception");
                     }
-                    element1.TagStr = input.Substring(num1 << 1, length);
+                    element.TagStr = input.Substring(fieldStart << 1, length);
 
-                    num1 = num2;
-                    if ((buff[num2] & LEN0_BIT7_SUBSEQUENT) == LEN0_BIT7_SUBSEQUENT)
+                    fieldStart = pos;
+                    if ((buff[pos] & LEN0_BIT7_SUBSEQUENT) == LEN0_BIT7_SUBSEQUENT)
                     {
                         // For 0x82, 0x82 ^ 0x80 = 2 length bytes, plus one for the 0x82 itself, so
                         // 3. A first byte of 0x85 or above is rejected.
-                        length = (buff[num2] ^ LEN0_BIT7_SUBSEQUENT) + 1;
+                        length = (buff[pos] ^ LEN0_BIT7_SUBSEQUENT) + 1;
                         if (length > 5)
                         {
-                            Console.WriteLine("tlv parse failure:\r\n\t LEN bytes of this length are not supported: " + buff[num2].ToString("X2"));
+                            Console.WriteLine("tlv parse failure:\r\n\t LEN bytes of this length are not supported: " + buff[pos].ToString("X2"));
                             throw new System.ArgumentOutOfRangeException("input", "I take the initiative to throw exception");
                         }
                     }
@@ -135,26 +135,26 @@ namespace MyUtil
                     {
                         length = 1;
                     }
-                    num2 = num2 + length;
+                    pos = pos + length;
                     length = length << 1;
-                    element1.LenStr = input.Substring(num1 << 1, length);
+                    element.LenStr = input.Substring(fieldStart << 1, length);
                     // For multi-byte lengths, the leading 0x8n byte is kept in LenStr but skipped
                     // when the number is read. For 82 01 00, LenI is 0x0100 = 256.
                     if (length > 2)
                     {
-                        num1++;
+                        fieldStart++;
                         length = length - 2;
                     }
-                    length = Convert.ToInt32(input.Substring(num1 << 1, length), 16);
-                    element1.LenI = length;
+                    length = Convert.ToInt32(input.Substring(fieldStart << 1, length), 16);
+                    element.LenI = length;
 
-                    num1 = num2;
-                    num2 = num2 + length;
+                    fieldStart = pos;
+                    pos = pos + length;
                     length = length << 1;
                     // A length that runs past the end of input makes Substring throw
                     // ArgumentOutOfRangeException, and the remainder is recorded as TAG_SPECIAL.
-                    element1.ValueStr = input.Substring(num1 << 1, length);
-                    s_tlvs.Add(element1);
+                    element.ValueStr = input.Substring(fieldStart << 1, length);
+                    s_tlvs.Add(element);
 
                     if (mode == MODE_TLV_ALL)
                     {
@@ -162,9 +162,9 @@ namespace MyUtil
                         {
                             // The children are added to s_tlvs before the parent's remaining
                             // siblings. A failing child stops the parent's loop as well.
-                            if (!parseTLV(element1, element1.ValueStr, mode))
+                            if (!parseTLV(element, element.ValueStr, mode))
                             {
-                                Console.WriteLine("tlv parse failure: " + element1.ValueStr + "\r\n\t");
+                                Console.WriteLine("tlv parse failure: " + element.ValueStr + "\r\n\t");
                                 break;
                             }
                         }
@@ -175,19 +175,19 @@ namespace MyUtil
             {
                 // A failure while reading a tag or length still stores the partly filled element,
                 // now relabelled TAG_SPECIAL and holding the rest of the input.
-                if (element1 == null) element1 = new TLVElement();
-                element1.TagStr = TAG_SPECIAL;
-                element1.ValueStr = input.Substring(num3 << 1);
-                s_tlvs.Add(element1);
+                if (element == null) element = new TLVElement();
+                element.TagStr = TAG_SPECIAL;
+                element.ValueStr = input.Substring(elementStart << 1);
+                s_tlvs.Add(element);
                 Console.WriteLine("tlv parse failure:\r\n\t" + e.Message);
                 return false;
             }
             catch (System.IndexOutOfRangeException e)
             {
-                if (element1 == null) element1 = new TLVElement();
-                element1.TagStr = TAG_SPECIAL;
-                element1.ValueStr = input.Substring(num3 << 1);
-                s_tlvs.Add(element1);
+                if (element == null) element = new TLVElement();
+                element.TagStr = TAG_SPECIAL;
+                element.ValueStr = input.Substring(elementStart << 1);
+                s_tlvs.Add(element);
                 Console.WriteLine("tlv parse failure: " + input + "\r\n\t" + e.Message);
                 return false;
             }
@@ -204,14 +204,14 @@ namespace MyUtil
         {
             s_tlvs.Clear();
             parseLikeTLV(src, tlSize);
-            return (TLVElement[])s_tlvs.ToArray();
+            return s_tlvs.ToArray();
         }
         public static TLVElement[] getLikeTLVs(byte[] src, int sOff, int sLen, byte tlSize)
         {
             string str = ProcCharacter.ToString(src, sOff, sLen);
             s_tlvs.Clear();
             parseLikeTLV(str, tlSize);
-            return (TLVElement[])s_tlvs.ToArray();
+            return s_tlvs.ToArray();
         }
 
         // Tag的Size按字节计算，最多的可以是T=8，L=8
@@ -237,9 +237,9 @@ namespace MyUtil
                 {
                     //以下直接将ValueStr的字符串相关给复制过来咯
                     tlv = new TLVElement();
-                    tlv.TagStr = src.Substring(start, (int)tSize);
+                    tlv.TagStr = src.Substring(start, tSize);
                     start += tSize;
-                    tlv.LenStr = src.Substring(start, (int)lSize);
+                    tlv.LenStr = src.Substring(start, lSize);
                     start += lSize;
                     // The length field is read as plain big-endian hex, with no 0x8n prefix rule.
                     // A field longer than eight characters can overflow Int32.
