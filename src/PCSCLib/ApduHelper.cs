@@ -610,54 +610,54 @@ namespace PCSCLib
         /// </summary>
         private int ParseAPDU(string comm, ref byte[] apdu, ref byte[] respData, ref int respDataLen, byte[] respStatus, ref int respStatusLen)
         {
-            int num2;
+            int markerPos;
             int index = 0;
             respStatusLen = 0;
             respDataLen = 0;
             // Whitespace and the "<=" echo prefix are stripped first, so every index below is
             // counted in the compacted upper-case text.
             comm = ProcCharacter.Remove(comm, " \t\r\n" ).Replace(TXT_APDU_SEND, "" ).ToUpper();
-            num2 = 0;
+            markerPos = 0;
             int nOff = 0;
             // Text after the first ';' is a trailing comment and is dropped; a line that starts
             // with ';' yields no APDU.
-            num2 = comm.IndexOf(';');
-            if (num2 == 0)
+            markerPos = comm.IndexOf(';');
+            if (markerPos == 0)
             {
                 return 0;
             }
-            if (num2 > 0)
+            if (markerPos > 0)
             {
                 comm = comm.Substring(0, comm.IndexOf(';'));
             }
             index = comm.Length;
-            num2 = comm.IndexOf('<');
-            if (num2 > 0)
+            markerPos = comm.IndexOf('<');
+            if (markerPos > 0)
             {
                 // Each marker has to follow at least eight hex digits (CLA INS P1 P2); an earlier
                 // '<', '[' or '(' rejects the whole line.
-                if (num2 < 8)
+                if (markerPos < 8)
                     return 0;
                 // index keeps the earliest marker position, so the command hex always ends where
                 // the first decoration starts.
-                if (num2 < index)
-                    index = num2;
+                if (markerPos < index)
+                    index = markerPos;
                 nOff = comm.LastIndexOf('>');
-                if (nOff <= num2)
+                if (nOff <= markerPos)
                     return 0;
             }
-            num2 = comm.IndexOf('[');
-            if (num2 > 0)
+            markerPos = comm.IndexOf('[');
+            if (markerPos > 0)
             {
-                if (num2 < 8)
+                if (markerPos < 8)
                     return 0;
-                if (num2 < index)
-                    index = num2;
+                if (markerPos < index)
+                    index = markerPos;
                 nOff = comm.LastIndexOf(']');
-                if (nOff <= num2)
+                if (nOff <= markerPos)
                     return 0;
-                num2++;
-                string strRespData = comm.Substring(num2, nOff - num2);
+                markerPos++;
+                string strRespData = comm.Substring(markerPos, nOff - markerPos);
                 // The caller's buffer is replaced only when it is too small; the ref lets the
                 // larger array reach the caller.
                 if (respData.Length < (strRespData.Length / 2))
@@ -666,24 +666,24 @@ namespace PCSCLib
                 }
                 respDataLen = ProcCharacter.ToBytes(strRespData, respData, 0);
             }
-            num2 = comm.IndexOf('(');
-            if (num2 > 0)
+            markerPos = comm.IndexOf('(');
+            if (markerPos > 0)
             {
-                if (num2 < 8)
+                if (markerPos < 8)
                     return 0;
-                if (num2 < index)
-                    index = num2;
+                if (markerPos < index)
+                    index = markerPos;
                 nOff = comm.LastIndexOf(')');
-                if (nOff <= num2)
+                if (nOff <= markerPos)
                     return 0;
-                num2++;
+                markerPos++;
                 // An empty "()" is accepted. Any non-empty status list shorter than four hex
                 // digits rejects the line.
-                if (((nOff - num2) != 0) && ((nOff - num2) < 4))
+                if (((nOff - markerPos) != 0) && ((nOff - markerPos) < 4))
                 {
                     return 0;
                 }
-                string strRespStatus = comm.Substring(num2, nOff - num2);
+                string strRespStatus = comm.Substring(markerPos, nOff - markerPos);
                 string[] respStatuss = strRespStatus.Split(new char[] { ',' });
                 foreach (string sResp in respStatuss)
                 {
@@ -718,7 +718,7 @@ namespace PCSCLib
         /// </summary>
         private int ParseAPDU(string comm, ref byte[] apdu, ref string procMethod, ref string respData, ref string respStatus)
         {
-            int num1 = 0;
+            int apduEnd = 0;
             procMethod = null;
             respStatus = null;
             respData = null;
@@ -760,14 +760,14 @@ namespace PCSCLib
                 return 0;
             if (index > 0)
                 comm = comm.Substring(0, comm.IndexOf(';'));
-            num1 = comm.Length;
+            apduEnd = comm.Length;
             index = comm.IndexOf('<');
             if (index > 0)
             {
                 if (index < 8)
                     return 0;
-                if (index < num1)
-                    num1 = index;
+                if (index < apduEnd)
+                    apduEnd = index;
                 nOff = comm.LastIndexOf('>');
                 index++;
                 // Unlike the other overload, a marker with no closing bracket rejects the line,
@@ -782,8 +782,8 @@ namespace PCSCLib
             {
                 if (index < 8)
                     return 0;
-                if (index < num1)
-                    num1 = index;
+                if (index < apduEnd)
+                    apduEnd = index;
                 nOff = comm.LastIndexOf(']');
                 index++;
                 if (nOff < index)
@@ -796,8 +796,8 @@ namespace PCSCLib
             {
                 if (index < 8)
                     return 0;
-                if (index < num1)
-                    num1 = index;
+                if (index < apduEnd)
+                    apduEnd = index;
                 nOff = comm.LastIndexOf(')');
                 index++;
                 if (nOff < index)
@@ -805,13 +805,13 @@ namespace PCSCLib
                 if (nOff > index)
                     respStatus = comm.Substring(index, nOff - index);
             }
-            if (num1 > 0)
+            if (apduEnd > 0)
             {
-                if (apdu.Length < (num1 / 2))
+                if (apdu.Length < (apduEnd / 2))
                 {
-                    apdu = new byte[num1 / 2];
+                    apdu = new byte[apduEnd / 2];
                 }
-                return ProcCharacter.ToBytes(comm.Substring(0, num1), apdu, 0);
+                return ProcCharacter.ToBytes(comm.Substring(0, apduEnd), apdu, 0);
             }
             return 0;
         }
@@ -1123,21 +1123,21 @@ namespace PCSCLib
             int viewPos = -1;
             int iRet = 0;
             string[] batchScript = null;
-            string comm1 = comm as string;
+            string command = comm as string;
             int pos = 0;
             StringBuilder infoBuild = new StringBuilder();
-            if (comm1 == null)
+            if (command == null)
             {
                 m_mainForm.UI_Access(5, "error parameters");
                 return;
             }
             m_isInMemoryMap = 0;
-            batchScript = GetBatScripts(comm1);
+            batchScript = GetBatScripts(command);
             m_tmpStrBuild.Length = 0;
             string line;
             if (batchScript == null)
             {
-                iRet = RunBatCommand(comm1, ref recvData, ref viewPos);
+                iRet = RunBatCommand(command, ref recvData, ref viewPos);
             }
             else
             {
@@ -1179,11 +1179,11 @@ namespace PCSCLib
             {
                 m_mainForm.UI_Access(5, SmartCard_Externd.GetScardErrMsg(iRet));
             }
-            if (!comm1.StartsWith("."))
+            if (!command.StartsWith("."))
             {
-                comm1 = "." + comm1;
+                command = "." + command;
             }
-            batchScript = comm1.Split(new char[] { ' ' });
+            batchScript = command.Split(new char[] { ' ' });
             switch (batchScript[0].ToUpper())
             {
                 case TXT_SCRIPT_MEMORY_MAP:
@@ -1732,7 +1732,7 @@ namespace PCSCLib
             object[] objArray = parameter as object[];
             string scriptPath = objArray[1] as string;
             string[] scripts = objArray[0] as string[];
-            int nIndex3;
+            int lineRet;
             string sOut = null;
             int nOutLen = 0;
             bool isErr = false;
@@ -1753,8 +1753,8 @@ namespace PCSCLib
             {
                 string strCommd = scripts[nFileOff];
                 m_mainForm.UI_Access(10, "tspb_Progress.PerformStep");
-                int nIndex2 = nFileOff;
-                nIndex3 = m_advanceScript.ProcessAdvancedScript(ref strCommd, ref nIndex2);
+                int nextLine = nFileOff;
+                lineRet = m_advanceScript.ProcessAdvancedScript(ref strCommd, ref nextLine);
                 string errmsg = m_advanceScript.GetMessage();
                 if (errmsg != null)
                 {
@@ -1762,22 +1762,22 @@ namespace PCSCLib
                 }
                 // A jump by the advanced-script processor replaces normal execution of this line,
                 // and the new index is used without incrementing.
-                if (nIndex2 != nFileOff)
+                if (nextLine != nFileOff)
                 {
                     addMessage(scripts[nFileOff]);
                     addMessage("Result: " + strCommd);
-                    nFileOff = nIndex2;
+                    nFileOff = nextLine;
                 }
                 else
                 {
-                    if (nIndex3 == 0)
+                    if (lineRet == 0)
                     {
-                        nIndex3 = RunBatCommand(strCommd.Trim(), ref sOut, ref nOutLen);
+                        lineRet = RunBatCommand(strCommd.Trim(), ref sOut, ref nOutLen);
                     }
-                    if (nIndex3 != 0)
+                    if (lineRet != 0)
                     {
                         m_mainForm.Thread_Status = 4;
-                        addMessage("Error: " + SmartCard_Externd.GetScardErrMsg(nIndex3));
+                        addMessage("Error: " + SmartCard_Externd.GetScardErrMsg(lineRet));
                         if (!isErr)
                         {
                             isErr = true;
