@@ -1,5 +1,6 @@
 namespace PCSCLib
 {
+    using CommNameSpace;
     using MyUtil;
     using System;
     using System.Collections.Generic;
@@ -343,8 +344,8 @@ namespace PCSCLib
                 // The response line ends with the 4-digit SW plus "\r\n", so inserting at Length-6
                 // and then Length-2 wraps the SW in parentheses: "=> 0102 9000" becomes "=>
                 // 0102(9000)".
-                strBuild = strBuild.Insert(strBuild.Length - 6, "(");
-                strBuild = strBuild.Insert(strBuild.Length - 2, ")");
+                strBuild.Insert(strBuild.Length - 6, "(");
+                strBuild.Insert(strBuild.Length - 2, ")");
                 if (watch != null)
                 {
                     strBuild.Append("time: " + watch.ElapsedMilliseconds.ToString() + " ms\r\n");
@@ -356,8 +357,8 @@ namespace PCSCLib
         private void DisplayAdpuResp(string apduResp, Stopwatch watch, StringBuilder strBuild)
         {
             strBuild.Append("=> " + apduResp + "\r\n");
-            strBuild = strBuild.Insert(strBuild.Length - 6, "(");
-            strBuild = strBuild.Insert(strBuild.Length - 2, ")");
+            strBuild.Insert(strBuild.Length - 6, "(");
+            strBuild.Insert(strBuild.Length - 2, ")");
             if (watch != null)
             {
                 strBuild.Append("time: " + watch.ElapsedMilliseconds.ToString() + " ms\r\n");
@@ -388,7 +389,7 @@ namespace PCSCLib
                 return null;
             }
             list = new List<string>();
-            comm = batScript.TrimEnd(new char[0]).Replace("\t", " ").Replace("  ", " ").ToUpper();
+            comm = batScript.TrimEnd().Replace("\t", " ").Replace("  ", " ").ToUpper();
             if (comm == "")
             {
                 list.Add(comm);
@@ -832,7 +833,7 @@ namespace PCSCLib
             int keyFormat;
             // The INS byte selects special handling. SELECT and the authentication commands always
             // drop the session back to plain level.
-            switch (m_sendBuf[1])
+            switch (m_sendBuf[CONST_APDU.INS])
             {
                 case APDU_INS_SELECT:
                     m_SecLevel = SEC_LV_PLAIN;
@@ -846,7 +847,7 @@ namespace PCSCLib
                     // 12-13, the card challenge at 12-19 and the card cryptogram at 20-27.
                     if ((m_recvLen == 30) && bHasTranmit && m_isAutoCal)
                     {
-                        if (!m_Gp_Services.GenAuthSessionKey(m_sendBuf[2], (ushort)((m_recvBuf[12] << 8) | m_recvBuf[13]), m_recvBuf, 4))
+                        if (!m_Gp_Services.GenAuthSessionKey(m_sendBuf[CONST_APDU.P1], (ushort)((m_recvBuf[12] << 8) | m_recvBuf[13]), m_recvBuf, 4))
                         {
                             addMessage("Authentication failed, process key calculation failed");
                             return 7;
@@ -854,7 +855,7 @@ namespace PCSCLib
                         addMessage(m_Gp_Services.GetSessionKey());
                         // The card cryptogram is checked over host challenge (command data at
                         // offset 5) followed by card challenge.
-                        ProcCharacter.MemCpy(m_sendBuf, 5, 8, m_tmpBys, 0);
+                        ProcCharacter.MemCpy(m_sendBuf, CONST_APDU.DATA, 8, m_tmpBys, 0);
                         ProcCharacter.MemCpy(m_recvBuf, 12, 8, m_tmpBys, 8);
                         if (!m_Gp_Services.CalAuthCryptogram(m_tmpBys, 0, 16, m_tmpBys, 16))
                         {
@@ -870,7 +871,7 @@ namespace PCSCLib
                         // challenge, because that is the input for the host cryptogram.
                         // m_tmpBysLen = 16 marks it as ready for EXTERNAL AUTHENTICATE.
                         ProcCharacter.MemCpy(m_recvBuf, 12, 8, m_tmpBys, 0);
-                        ProcCharacter.MemCpy(m_sendBuf, 5, 8, m_tmpBys, 8);
+                        ProcCharacter.MemCpy(m_sendBuf, CONST_APDU.DATA, 8, m_tmpBys, 8);
                         m_tmpBysLen = 16;
                         result = 0;
                     }
@@ -884,7 +885,7 @@ namespace PCSCLib
                     if (!bHasTranmit && (m_tmpBysLen == 16) && (m_sendLen != 21) && m_isAutoCal)
                     {
                         m_tmpBysLen = 0;
-                        if (!m_Gp_Services.CalAuthCryptogram(m_tmpBys, 0, 16, m_sendBuf, 5))
+                        if (!m_Gp_Services.CalAuthCryptogram(m_tmpBys, 0, 16, m_sendBuf, CONST_APDU.DATA))
                         {
                             addMessage("Authentication failure, terminal encryption calculation failed");
                             return 7;
@@ -905,7 +906,7 @@ namespace PCSCLib
                         // After a successful EXTERNAL AUTHENTICATE (SW 9000 at the start of the
                         // buffer), P1 becomes the session security level, which is a bit mask of
                         // SEC_LV_* values.
-                        m_SecLevel = m_sendBuf[2];
+                        m_SecLevel = m_sendBuf[CONST_APDU.P1];
                     }
                     // The challenge buffer is consumed whatever the outcome, so a second EXTERNAL
                     // AUTHENTICATE cannot reuse it.
@@ -922,7 +923,7 @@ namespace PCSCLib
                         {
                             Array.Resize(ref m_tmpBys, m_tmpBysLen + 2 + len);
                         }
-                        m_tmpBys[m_tmpBysLen++] = m_sendBuf[2];
+                        m_tmpBys[m_tmpBysLen++] = m_sendBuf[CONST_APDU.P1];
                         m_tmpBys[m_tmpBysLen++] = (byte)len;
                         ProcCharacter.MemCpy(m_recvBuf, 0, len, m_tmpBys, m_tmpBysLen);
                         m_tmpBysLen += len;
@@ -933,14 +934,14 @@ namespace PCSCLib
             {
                 m_Cooperation.ProcessData(m_sendBuf, 0, m_sendLen, Cooperation.CooperationManager.DT_APDU_COMM);
             }
-            if (isNeedSecure && m_isAutoCal && (m_sendLen >= 5))
+            if (isNeedSecure && m_isAutoCal && (m_sendLen >= CONST_APDU.SIZE_HEAD))
             {
                 if (!bHasTranmit)
                 {
                     // STORE DATA with P1 bits 0x60 set has its data encrypted with the DEK. The
                     // length byte is at offset 7, so only whole 8-byte blocks (len & 7 == 0) get
                     // encrypted, in place.
-                    if ((m_sendBuf[1] == APDU_INS_STROE_DATA) && ((m_sendBuf[2] & 0x60) == 0x60))
+                    if ((m_sendBuf[CONST_APDU.INS] == APDU_INS_STROE_DATA) && ((m_sendBuf[CONST_APDU.P1] & 0x60) == 0x60))
                     {
                         off = 7;
                         len = m_sendBuf[off];
@@ -955,7 +956,7 @@ namespace PCSCLib
                             }
                         }
                     }
-                    else if (m_sendBuf[1] == APDU_INS_PUT_KEY)
+                    else if (m_sendBuf[CONST_APDU.INS] == APDU_INS_PUT_KEY)
                     {
                         // PUT KEY data is walked key by key from offset 6. A 0xFF marker switches
                         // to the extended format, which skips one extra byte and carries two more
@@ -1037,7 +1038,7 @@ namespace PCSCLib
                             // With C-ENC the MAC goes where the padded ciphertext will end. Lc is
                             // rounded up to the next multiple of 8, plus 5 for the header: Lc=10
                             // gives ((10+8)&0xF8)+5 = 21.
-                            len = ((m_sendBuf[4] + 8) & 0xf8) + 5;
+                            len = ((m_sendBuf[CONST_APDU.P3] + 8) & 0xf8) + CONST_APDU.SIZE_HEAD;
                         }
                         else
                         {
@@ -1045,8 +1046,8 @@ namespace PCSCLib
                         }
                         // CLA bit 0x04 marks secure messaging, and Lc grows by 8 for the MAC
                         // before the MAC is computed, so the MAC covers the final header.
-                        m_sendBuf[0] |= 4;
-                        m_sendBuf[4] += 8;
+                        m_sendBuf[CONST_APDU.CLA] |= 4;
+                        m_sendBuf[CONST_APDU.P3] += 8;
                         if (!m_Gp_Services.CalMAC(m_sendBuf, 0, m_sendLen, m_sendBuf, len, true))
                         {
                             addMessage("encryption of the command calculation failed");
@@ -1062,16 +1063,16 @@ namespace PCSCLib
                             // When a MAC is present, only the data between the header and the 8
                             // MAC bytes is encrypted. m_sendLen then holds the MAC length so it
                             // can be added back into Lc below.
-                            len = m_sendLen - 8 - 5;
+                            len = m_sendLen - 8 - CONST_APDU.SIZE_HEAD;
                             m_sendLen = 8;
                         }
                         else
                         {
-                            len = m_sendLen - 5;
+                            len = m_sendLen - CONST_APDU.SIZE_HEAD;
                             m_sendLen = 0;
                         }
-                        m_sendBuf[0] |= 4;
-                        len = m_Gp_Services.CalCmdEnc(m_sendBuf, 5, len, m_sendBuf, 5);
+                        m_sendBuf[CONST_APDU.CLA] |= 4;
+                        len = m_Gp_Services.CalCmdEnc(m_sendBuf, CONST_APDU.DATA, len, m_sendBuf, CONST_APDU.DATA);
                         if (len == 0)
                         {
                             addMessage("encryption of the command calculation failed");
@@ -1079,8 +1080,8 @@ namespace PCSCLib
                         }
                         // New Lc = ciphertext length + MAC length (0 or 8). The total length then
                         // adds the 5-byte header.
-                        m_sendBuf[4] = (byte)(len + m_sendLen);
-                        m_sendLen += len + 5;
+                        m_sendBuf[CONST_APDU.P3] = (byte)(len + m_sendLen);
+                        m_sendLen += len + CONST_APDU.SIZE_HEAD;
                         result = 9;
                     }
                 }
@@ -1160,9 +1161,8 @@ namespace PCSCLib
                         {
                             m_tmpStrBuild.AppendLine(recvData.Substring(0, (viewPos - 2) << 1));
                         }
-                        // A data mismatch (-32766) or an unexpected status (-32767) stops the dump
-                        // early.
-                        if ((iRet == -32767) || (iRet == -32766))
+                        // A data mismatch or an unexpected status stops the dump early.
+                        if ((iRet == (int)ERet_Code.Ret_Err_Cmd_Status) || (iRet == (int)ERet_Code.Ret_Err_Cmd_Data))
                         {
                             break;
                         }
@@ -1290,7 +1290,7 @@ namespace PCSCLib
         {
             int result = 0;
             string[] scripts = FileConvert.JC_Convert.GetBatScripts(comm);
-            string head = comm.TrimEnd(new char[0]).Replace("  ", " ").ToUpper();
+            string head = comm.TrimEnd().Replace("  ", " ").ToUpper();
             if (head == "")
             {
                 return result;
@@ -1538,8 +1538,8 @@ namespace PCSCLib
         /// <summary>
         /// Sends one APDU line and checks the reply. Replies chained through 61xx GET RESPONSE are
         /// appended to m_recvBuf at recvOff, and only the last status word is kept. 6Cxx resends
-        /// with the corrected Le. Returns 0 on a match, -32766 on a data mismatch, -32767 on a
-        /// status mismatch and 8 after 50 retries.
+        /// with the corrected Le. Returns 0 on a match, Ret_Err_Cmd_Data on a data mismatch,
+        /// Ret_Err_Cmd_Status on a status mismatch and 8 after 50 retries.
         /// </summary>
         public int RunSingleComm(string comm, ref string recvBuf, ref int recvLen)
         {
@@ -1623,7 +1623,7 @@ namespace PCSCLib
                     recvLen = MAX_BUFSIZE;
                     // A command with INS 00 is refused while ForbitJcopAcitve is set, and nothing
                     // is sent.
-                    if ((sendBuf[1] == 0) && ForbitJcopAcitve)
+                    if ((sendBuf[CONST_APDU.INS] == 0) && ForbitJcopAcitve)
                     {
                         iRet = 1;
                     }
@@ -1640,7 +1640,7 @@ namespace PCSCLib
                     statusOff = recvOff + recvLen - 2;
                     if ((m_strRespData != null) && !CompareRespectData(ProcCharacter.ToString(m_recvBuf, 0, statusOff), m_strRespData))
                     {
-                        iRet = -32766;
+                        iRet = (int)ERet_Code.Ret_Err_Cmd_Data;
                     }
                     // A matching expected status ends the exchange before 61/6C repair. So
                     // "(61XX)" can be checked directly instead of being fetched.
@@ -1652,12 +1652,12 @@ namespace PCSCLib
                     {
                         // The GET RESPONSE keeps the original CLA and asks for exactly the xx
                         // bytes the card offered.
-                        m_apduTmpBuf[0] = m_sendBuf[0];
-                        m_apduTmpBuf[1] = 0xc0;
-                        m_apduTmpBuf[2] = 0;
-                        m_apduTmpBuf[3] = 0;
-                        m_apduTmpBuf[4] = m_recvBuf[statusOff + 1];
-                        sendLen = 5;
+                        m_apduTmpBuf[CONST_APDU.CLA] = m_sendBuf[CONST_APDU.CLA];
+                        m_apduTmpBuf[CONST_APDU.INS] = 0xc0;
+                        m_apduTmpBuf[CONST_APDU.P1] = 0;
+                        m_apduTmpBuf[CONST_APDU.P2] = 0;
+                        m_apduTmpBuf[CONST_APDU.P3] = m_recvBuf[statusOff + 1];
+                        sendLen = CONST_APDU.SIZE_HEAD;
                         sendBuf = m_apduTmpBuf;
                         nextComm = "00C00000" + m_recvBuf[statusOff + 1].ToString("X2");
                         DisplayAdpuResp(m_recvBuf, recvOff, recvLen, m_watch, m_ShowString);
@@ -1668,16 +1668,16 @@ namespace PCSCLib
                         // Le sits at byte 4 for a case-2 command, or in the last byte when the
                         // command is longer than 5 + Lc. For a case-3 command nothing changes and
                         // the same command is resent.
-                        if (sendLen <= 5)
+                        if (sendLen <= CONST_APDU.SIZE_HEAD)
                         {
-                            m_sendBuf[4] = m_recvBuf[statusOff + 1];
+                            m_sendBuf[CONST_APDU.P3] = m_recvBuf[statusOff + 1];
                             if (comm.Length >= 10)
                             {
                                 nextComm = comm.Remove(8, 2);
-                                nextComm = nextComm.Insert(8, m_sendBuf[4].ToString("X2"));
+                                nextComm = nextComm.Insert(8, m_sendBuf[CONST_APDU.P3].ToString("X2"));
                             }
                         }
-                        else if (sendLen > 5 + m_sendBuf[4])
+                        else if (sendLen > CONST_APDU.SIZE_HEAD + m_sendBuf[CONST_APDU.P3])
                         {
                             m_sendBuf[sendLen - 1] = m_recvBuf[statusOff + 1];
                             nextComm = comm.Remove((sendLen - 1) << 1, 2);
@@ -1688,7 +1688,7 @@ namespace PCSCLib
                     }
                     if (m_strRespStatus != null)
                     {
-                        iRet = -32767;
+                        iRet = (int)ERet_Code.Ret_Err_Cmd_Status;
                     }
                     break;
                 }
@@ -1714,7 +1714,7 @@ namespace PCSCLib
             }
             // The first header bytes are cleared so ProcSpecComm on the next line never sees a
             // stale INS.
-            ProcCharacter.MemSet(0, 5, m_sendBuf, 0);
+            ProcCharacter.MemSet(0, CONST_APDU.SIZE_HEAD, m_sendBuf, 0);
             if ((m_strRespStatus != null) && (m_strRespStatus.IndexOf(TXT_APDU_RESP_IGNORE_ERROR) != -1))
             {
                 m_isTempIgnoreError = true;
