@@ -126,9 +126,9 @@ namespace NSCommunication
             {
                 if ((m_recvLen != 0) || (m_pkgLen != 0))
                 {
-                    // Type 4 is called only when bytes are buffered and a forced clear was asked
-                    // for.
-                    SocketMethodInvoke(4, null, null, null);
+                    // The socket is cleared only when bytes are buffered and a forced clear was
+                    // asked for.
+                    SocketMethodInvoke(CommNameSpace.CommMacro.MMIT_CLEAR_BUFFER, null, null, null);
                 }
             }            
 
@@ -149,12 +149,12 @@ namespace NSCommunication
             int sendLen = src.Length / 2;
             if (sendLen > SIZE_PROTOCOL)
             {
-                return -3;
+                return CommNameSpace.CommMacro.RET_ERR_BUF_OVERFLOW;
             }
 
             if (m_funcSocketMI == null)
             {
-                return -2;
+                return CommNameSpace.CommMacro.RET_ERR_UNINITED;
             }
 
             if (sendLen > m_sendBuf.Length)
@@ -166,7 +166,7 @@ namespace NSCommunication
             sendLen = ProcCharacter.ToBytes(src, m_sendBuf, 2);
             if (sendLen < 0)
             {
-                return -7;
+                return CommNameSpace.CommMacro.RET_ERR_BUF_FORMAT;
             }
 
             //add protocol head and length
@@ -174,7 +174,7 @@ namespace NSCommunication
             m_sendBuf[1] = (byte)((sendLen) & 0xFF);
             sendLen += 2;
 
-            return SocketMethodInvoke(2, m_sendBuf, 0, sendLen);
+            return SocketMethodInvoke(CommNameSpace.CommMacro.MMIT_SEND_DATA, m_sendBuf, 0, sendLen);
         }
 
         //send data
@@ -182,7 +182,7 @@ namespace NSCommunication
         //return: success return sent length, else return minus
         private int CommSend(byte []src, int sOff, int sLen)
         {   
-            return SocketMethodInvoke(2, src, sOff, sLen);
+            return SocketMethodInvoke(CommNameSpace.CommMacro.MMIT_SEND_DATA, src, sOff, sLen);
         }
 
         //recv data
@@ -198,7 +198,6 @@ namespace NSCommunication
             // that case.
             int timeOut = ( m_timeOut == -1 ) ? 1 : m_timeOut;
             int recvbufSize = SIZE_DATABUF;
-            int recvSize = 0;
             
             try
             {
@@ -245,7 +244,7 @@ namespace NSCommunication
                         }
                     }
 
-                    recvLen = SocketMethodInvoke(1, m_recvBuf, m_recvOff, recvbufSize);
+                    recvLen = SocketMethodInvoke(CommNameSpace.CommMacro.MMIT_RECV_DATA, m_recvBuf, m_recvOff, recvbufSize);
                     if (recvLen < 0)
                     {
                         if (m_recvLen <= 0)
@@ -267,12 +266,12 @@ namespace NSCommunication
                     }
                     else if (recvLen > recvbufSize)
                     {
-                        return -3;
+                        return CommNameSpace.CommMacro.RET_ERR_BUF_OVERFLOW;
                     }
 
                     if (m_recvLen + recvLen > SIZE_DATABUF)
                     {
-                        return -3;
+                        return CommNameSpace.CommMacro.RET_ERR_BUF_OVERFLOW;
                     }
                     else
                     {
@@ -283,7 +282,7 @@ namespace NSCommunication
 
                     if (m_recvLen > SIZE_DATABUF)
                     {
-                        return -3;
+                        return CommNameSpace.CommMacro.RET_ERR_BUF_OVERFLOW;
                     }
 
                     if (m_recvOff > SIZE_DATABUF)
@@ -392,8 +391,8 @@ namespace NSCommunication
             }
             catch (Exception exc)
             {
-                // On any exception the ring is reset and a type 5 flush is requested, so a
-                // half-read packet is not parsed again. The socket is taken as closed.
+                // On any exception the ring is reset and the socket is stopped, so a half-read
+                // packet is not parsed again. The socket is taken as closed.
                 m_pkgLen = 0;
                 m_recvOff = 0;
                 m_posProc = 0;
@@ -402,7 +401,7 @@ namespace NSCommunication
                 // flush reading buffer
                 try
                 {
-                    SocketMethodInvoke(5, null, null);
+                    SocketMethodInvoke(CommNameSpace.CommMacro.MMIT_STOP_SOCKET, null, null);
                 }
                 catch (Exception flushExc)
                 {
