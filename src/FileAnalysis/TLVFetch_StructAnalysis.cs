@@ -63,7 +63,7 @@ namespace TLV
                         // The child is added before its fields are checked, so a truncated element
                         // still shows up in m_childTlvs with only some fields set.
                         root.m_childTlvs.Add(tlv);
-                        int len = 4*2;
+                        int len = SIZE_TAG*2;
                         if (srcLen < len)
                         {
                             ret = -1;
@@ -73,7 +73,7 @@ namespace TLV
                         tlv.m_tagNum = Convert.ToUInt32(src.ToString(startPos, len), 16);
                         startPos += len;
                         srcLen -= len;
-                        len = 2*2;
+                        len = SIZE_LEN*2;
                         if (srcLen < len)
                         {
                             ret = -1;
@@ -97,9 +97,9 @@ namespace TLV
                         // The top tag bit marks a constructed element. The bit is removed from
                         // m_tagNum and the value is parsed as children of tlv, using the same
                         // shared builder.
-                        if ((tlv.m_tagNum & 0x80000000) == 0x80000000)
+                        if ((tlv.m_tagNum & TLV4Database.TAG_BIT_ISCONSTRUCT) == TLV4Database.TAG_BIT_ISCONSTRUCT)
                         {
-                            tlv.m_tagNum &= 0x7fffffff;
+                            tlv.m_tagNum &= TLV4Database.TAG_MASK_TAG;
                             ret = StringToTlv4(src, tlv.m_valOff, len,tlv);
                             if (ret != 0)
                             {
@@ -137,7 +137,7 @@ namespace TLV
                             uint tag = tlv.m_tagNum;
                             if (tlv.m_childTlvs != null)
                             {
-                                tag |= 0x80000000;
+                                tag |= TLV4Database.TAG_BIT_ISCONSTRUCT;
                                 ret = Tlv4ToString(tlv, value);
                                 if (ret != 0)
                                 {
