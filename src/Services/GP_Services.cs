@@ -307,13 +307,13 @@ namespace Services
                         // data D that gives D F0 01 D 0F 01 for the first component.
                         ProcCharacter.MemCpy(keyData, kdOff, 6, m_tmpBys, 0);
                         dLen = 6;
-                        m_tmpBys[dLen++] = (byte)0xf0;
+                        m_tmpBys[dLen++] = 0xf0;
                         // Skips the byte at offset 7, which is set to the component number below;
                         // offset 15 works the same way.
                         dLen++;
                         ProcCharacter.MemCpy(keyData, kdOff, 6, m_tmpBys, dLen);
                         dLen += 6;
-                        m_tmpBys[dLen++] = (byte)0x0f;
+                        m_tmpBys[dLen++] = 0x0f;
                         dLen++;
 
                         m_tmpBys[7] = 0x01;
@@ -370,28 +370,28 @@ namespace Services
             m_tmpBys[2] = (byte)(SeqCounter >> 8);
             m_tmpBys[3] = (byte)(SeqCounter & 0xFF);
 
-            m_tmpBys[0] = 0x01; m_tmpBys[1] = (byte)0x82;
+            m_tmpBys[0] = 0x01; m_tmpBys[1] = 0x82;
             // IV is still all zero here, so each 16-byte session key is the CBC encryption of the
             // derivation block under one component.
             m_secureProc.DesCrypto(m_tmpBys, 0, 16, m_Key_Enc_Session, 1, IV, Crypt_Mode.ENCRYPTION);
-            m_Key_Enc_Session[0] = (byte)16;
+            m_Key_Enc_Session[0] = 16;
 
             // The C-MAC and R-MAC keys both come from the second component; only the second
             // constant byte differs (01 vs 02).
             m_secureProc.SetKey(keyValues[1], 0, keyValues[1].Length);
-            m_tmpBys[0] = 0x01; m_tmpBys[1] = (byte)0x01;
+            m_tmpBys[0] = 0x01; m_tmpBys[1] = 0x01;
             m_secureProc.DesCrypto(m_tmpBys, 0, 16, m_Key_CMac_Session, 1, IV, Crypt_Mode.ENCRYPTION);
-            m_Key_CMac_Session[0] = (byte)16;
+            m_Key_CMac_Session[0] = 16;
 
-            m_tmpBys[0] = 0x01; m_tmpBys[1] = (byte)0x02;
+            m_tmpBys[0] = 0x01; m_tmpBys[1] = 0x02;
             m_secureProc.DesCrypto(m_tmpBys, 0, 16, m_Key_RMac_Session, 1, IV, Crypt_Mode.ENCRYPTION);
-            m_Key_RMac_Session[0] = (byte)16;
+            m_Key_RMac_Session[0] = 16;
 
             // The DEK session key comes from the third component with constant 81.
             m_secureProc.SetKey(keyValues[2], 0, keyValues[2].Length);
-            m_tmpBys[0] = 0x01; m_tmpBys[1] = (byte)0x81;
+            m_tmpBys[0] = 0x01; m_tmpBys[1] = 0x81;
             m_secureProc.DesCrypto(m_tmpBys, 0, 16, m_Key_Dek_Session, 1, IV, Crypt_Mode.ENCRYPTION);
-            m_Key_Dek_Session[0] = (byte)16;
+            m_Key_Dek_Session[0] = 16;
 
             return true;
         }
@@ -432,7 +432,7 @@ namespace Services
             // block.
             ProcCharacter.MemCpy(src, sOff, sLen, m_tmpBys, 0);
             src = m_tmpBys;
-            src[sLen] = (byte)0x80;
+            src[sLen] = 0x80;
             sLen += 1;
             
             m_secureProc.SetKey(m_Key_Enc_Session, KEY_SESSION_POS_VALUE, m_Key_Enc_Session[KEY_SESSION_POS_LENGTH]);
@@ -462,7 +462,7 @@ namespace Services
             if (Cmac)
             {
                 // Changes the caller's buffer, not the copy, at the class byte.
-                src[sOff] &= (byte)0xFC;     //清除前两位，以表示非加密安全机制
+                src[sOff] &= 0xFC;     //清除前两位，以表示非加密安全机制
                 sessionKey = m_Key_CMac_Session;
             }
             else
@@ -479,7 +479,7 @@ namespace Services
             // After this copy the data starts at 0 in scratch.
             ProcCharacter.MemCpy(src, sOff, sLen, m_tmpBys, 0);
             src = m_tmpBys;
-            src[sLen] = (byte)0x80;
+            src[sLen] = 0x80;
             sLen += 1;
 
             // The MAC uses the current IV, so every command MAC depends on the one before it in
@@ -518,7 +518,7 @@ namespace Services
             // give 16 bytes of output.
             ProcCharacter.MemCpy(src, sOff, sLen, m_tmpBys, 0);
             src = m_tmpBys;
-            src[sLen] = (byte)0x80;
+            src[sLen] = 0x80;
             sLen++;
 
             m_secureProc.SetKey(m_Key_Enc_Session, KEY_SESSION_POS_VALUE, m_Key_Enc_Session[KEY_SESSION_POS_LENGTH]);
@@ -548,7 +548,7 @@ namespace Services
             // blocks is decrypted as it is.
             if (sLen % 8 != 0)      //加了80之后成为 8的整数倍                
             {
-                m_tmpBys[sLen] = (byte)0x80;
+                m_tmpBys[sLen] = 0x80;
                 sLen++;
             }
                 
@@ -580,7 +580,7 @@ namespace Services
             ProcCharacter.MemCpy(src, sOff, sLen, m_tmpBys, 0);
             if (sLen % 8 != 0)      //加了80之后成为 8的整数倍                
             {
-                m_tmpBys[sLen] = (byte)0x80;
+                m_tmpBys[sLen] = 0x80;
                 sLen++;
             }
 
@@ -627,7 +627,7 @@ namespace Services
         public string ListAllApplet(byte[] src, int sOff, int sLen)
         {
             StringBuilder sb = new StringBuilder("\r\n");
-            int offset, s1;
+            int offset, entryOff;
             // Splits the response into TLV elements; the tags below decide how each value is read.
             TLVElement[] tlvArr = TLVHelper.getLikeTLVs(src, sOff, sLen, 0x11);
             char[] tmp = new char[200];
@@ -664,17 +664,17 @@ namespace Services
                                 // stops once the offset reaches the end of the value.
                                 while (offset < tlv.ValueOffset + tlv.LenI)
                                 {
-                                    s1 = offset;
+                                    entryOff = offset;
                                     sb.Append("  Application: ");
-                                    offset += 1 + tlv.ValueBys[s1];
+                                    offset += 1 + tlv.ValueBys[entryOff];
                                     sb.Append(ShowLifeCycle(LCS_APPLICATION, tlv.ValueBys[offset]) + " ");
                                     offset++;
 
                                     sb.Append(ShowPrivilege(tlv.ValueBys[offset]));
                                     offset++;
-                                    sb.Append(" " + ProcCharacter.ToString(tlv.ValueBys, 1 + s1, tlv.ValueBys[s1]));
-                                    ProcCharacter.MemCpy(tlv.ValueBys, 1 + s1, tlv.ValueBys[s1], tmp, 0);
-                                    sb.AppendLine(" \t\"" + ProcCharacter.ToStringCandDisplay(tmp, 0, tlv.ValueBys[s1]) + "\" ");
+                                    sb.Append(" " + ProcCharacter.ToString(tlv.ValueBys, 1 + entryOff, tlv.ValueBys[entryOff]));
+                                    ProcCharacter.MemCpy(tlv.ValueBys, 1 + entryOff, tlv.ValueBys[entryOff], tmp, 0);
+                                    sb.AppendLine(" \t\"" + ProcCharacter.ToStringCandDisplay(tmp, 0, tlv.ValueBys[entryOff]) + "\" ");
                                 }
                                 break;
                             }
@@ -684,17 +684,17 @@ namespace Services
                                 offset = tlv.ValueOffset;
                                 while (offset < tlv.ValueOffset + tlv.LenI)
                                 {
-                                    s1 = offset;
+                                    entryOff = offset;
                                     sb.Append("  Load File".PadRight(13, ' ') + ": ");
-                                    offset += 1 + tlv.ValueBys[s1];
+                                    offset += 1 + tlv.ValueBys[entryOff];
                                     sb.Append(ShowLifeCycle(LCS_EXE_LOAD_FILE, tlv.ValueBys[offset]).PadLeft(10, ' ') + " ");
                                     offset++;
 
                                     sb.Append(ShowPrivilege(tlv.ValueBys[offset]));
                                     offset++;
-                                    sb.Append(" " + ProcCharacter.ToString(tlv.ValueBys, 1 + s1, tlv.ValueBys[s1]));
-                                    ProcCharacter.MemCpy(tlv.ValueBys, 1 + s1, tlv.ValueBys[s1], tmp, 0);
-                                    sb.AppendLine(" \t\"" + ProcCharacter.ToStringCandDisplay(tmp, 0, tlv.ValueBys[s1]) + "\"");
+                                    sb.Append(" " + ProcCharacter.ToString(tlv.ValueBys, 1 + entryOff, tlv.ValueBys[entryOff]));
+                                    ProcCharacter.MemCpy(tlv.ValueBys, 1 + entryOff, tlv.ValueBys[entryOff], tmp, 0);
+                                    sb.AppendLine(" \t\"" + ProcCharacter.ToStringCandDisplay(tmp, 0, tlv.ValueBys[entryOff]) + "\"");
                                 }
                                 break;
                             }
@@ -705,22 +705,22 @@ namespace Services
                                 offset = tlv.ValueOffset;
                                 while (offset < tlv.ValueOffset + tlv.LenI)
                                 {
-                                    s1 = offset;
+                                    entryOff = offset;
                                     sb.Append("  Load File".PadRight(13, ' ') + ": ");
-                                    offset += 1 + tlv.ValueBys[s1];
+                                    offset += 1 + tlv.ValueBys[entryOff];
                                     sb.Append(ShowLifeCycle(LCS_EXE_LOAD_FILE, tlv.ValueBys[offset]).PadLeft(10, ' ') + " ");
                                     offset++;
 
                                     sb.Append(ShowPrivilege(tlv.ValueBys[offset]));
                                     offset++;
-                                    sb.Append(" " + ProcCharacter.ToString(tlv.ValueBys, 1 + s1, tlv.ValueBys[s1]));
-                                    ProcCharacter.MemCpy(tlv.ValueBys, 1 + s1, tlv.ValueBys[s1], tmp, 0);
-                                    sb.AppendLine(" \t\"" + ProcCharacter.ToStringCandDisplay(tmp, 0, tlv.ValueBys[s1]) + "\"");
+                                    sb.Append(" " + ProcCharacter.ToString(tlv.ValueBys, 1 + entryOff, tlv.ValueBys[entryOff]));
+                                    ProcCharacter.MemCpy(tlv.ValueBys, 1 + entryOff, tlv.ValueBys[entryOff], tmp, 0);
+                                    sb.AppendLine(" \t\"" + ProcCharacter.ToStringCandDisplay(tmp, 0, tlv.ValueBys[entryOff]) + "\"");
 
                                     // A count of 0 means the load file has no modules, and the
                                     // inner loop does not run.
-                                    int no_module = tlv.ValueBys[offset++];
-                                    while (no_module > 0)
+                                    int moduleCount = tlv.ValueBys[offset++];
+                                    while (moduleCount > 0)
                                     {
                                         sb.Append("  Module     : ".PadRight(36, ' '));
                                         sb.Append(" " + ProcCharacter.ToString(tlv.ValueBys, 1 + offset, tlv.ValueBys[offset]));
@@ -728,7 +728,7 @@ namespace Services
                                         sb.AppendLine(" \t\"" + ProcCharacter.ToStringCandDisplay(tmp, 0, tlv.ValueBys[offset]) + "\"");
 
                                         offset += 1 + tlv.ValueBys[offset];
-                                        no_module--;
+                                        moduleCount--;
                                     }
                                 }
                                 break;
