@@ -31,41 +31,41 @@ namespace SecureProc
 
         public int DesCrypto(byte[] src, int sOff, int sLen, byte[] des, int dOff, byte[] iv, Crypt_Mode cryptMode)
         {
-            System.Security.Cryptography.ICryptoTransform m_encryptor = null;
-            System.Security.Cryptography.ICryptoTransform m_decryptor = null;
-            System.Security.Cryptography.ICryptoTransform m_rEncryptor = null;
+            System.Security.Cryptography.ICryptoTransform encryptor = null;
+            System.Security.Cryptography.ICryptoTransform decryptor = null;
+            System.Security.Cryptography.ICryptoTransform rEncryptor = null;
 
-            System.Security.Cryptography.CipherMode m_opMode;
+            System.Security.Cryptography.CipherMode opMode;
 
             if (iv == null)
             {
-                m_opMode = System.Security.Cryptography.CipherMode.ECB;
+                opMode = System.Security.Cryptography.CipherMode.ECB;
             }
             else
             {
-                m_opMode = System.Security.Cryptography.CipherMode.CBC;
+                opMode = System.Security.Cryptography.CipherMode.CBC;
             }
 
             // Check the key length and prepare the transforms first
             if (m_keyLen == 8)
             {
-                m_encryptor = NewTransform(m_lKey, m_opMode, iv, cryptMode);
+                encryptor = NewTransform(m_lKey, opMode, iv, cryptMode);
             }
             else if (m_keyLen == 16 || m_keyLen == 24)
             {
                 if (cryptMode == Crypt_Mode.ENCRYPTION)
                 {
                     // Encrypting is E(K1).D(K2).E(K3), the outer steps use two encryptors
-                    m_encryptor = NewTransform(m_lKey, System.Security.Cryptography.CipherMode.ECB, iv, cryptMode);
-                    m_decryptor = NewTransform(m_rKey, System.Security.Cryptography.CipherMode.ECB, iv, cryptMode);
+                    encryptor = NewTransform(m_lKey, System.Security.Cryptography.CipherMode.ECB, iv, cryptMode);
+                    decryptor = NewTransform(m_rKey, System.Security.Cryptography.CipherMode.ECB, iv, cryptMode);
                 }
                 else
                 {
                     // Decrypting is D(K3).E(K2).D(K1), the outer steps use two decryptors
-                    m_decryptor = NewTransform(m_lKey, System.Security.Cryptography.CipherMode.ECB, iv, cryptMode);
-                    m_encryptor = NewTransform(m_rKey, System.Security.Cryptography.CipherMode.ECB, iv, cryptMode);
+                    decryptor = NewTransform(m_lKey, System.Security.Cryptography.CipherMode.ECB, iv, cryptMode);
+                    encryptor = NewTransform(m_rKey, System.Security.Cryptography.CipherMode.ECB, iv, cryptMode);
                 }
-                m_rEncryptor = NewTransform(m_mKey, System.Security.Cryptography.CipherMode.ECB, iv, (Crypt_Mode)(((int)cryptMode) ^ 1));
+                rEncryptor = NewTransform(m_mKey, System.Security.Cryptography.CipherMode.ECB, iv, (Crypt_Mode)(((int)cryptMode) ^ 1));
             }
             else
             {
@@ -73,33 +73,33 @@ namespace SecureProc
             }
 
             // Padding if necessary
-            int m_bufLen;
+            int bufLen;
             if ((sLen & 7) != 0)
             {
-                m_bufLen = ((sLen + 8) & ~7);
+                bufLen = ((sLen + 8) & ~7);
             }
             else
             {
-                m_bufLen = sLen;
+                bufLen = sLen;
             }
 
             // Make sure the buffer is big enough
-            if (m_tmpBy.Length < m_bufLen + TMP_BUFFER_POS_RFU)
+            if (m_tmpBy.Length < bufLen + TMP_BUFFER_POS_RFU)
             {
-                m_tmpBy = new byte[m_bufLen + TMP_BUFFER_POS_RFU + 10];      // I think the 10 is undance
+                m_tmpBy = new byte[bufLen + TMP_BUFFER_POS_RFU + 10];      // I think the 10 is undance
             }
 
             // Pad 0 to make the source lenght align at 8. It's for both Encryption and Detecryption.
-            if (sLen != m_bufLen)
+            if (sLen != bufLen)
             {
                 // Normal copy data to temp buffer
                 MyUtil.ProcCharacter.MemCpy(src, sOff, sLen, m_tmpBy, TMP_BUFFER_POS_RFU);
 
                 // Zero pading
-                MyUtil.ProcCharacter.MemSet(0, m_bufLen - sLen, m_tmpBy, sLen + TMP_BUFFER_POS_RFU);
+                MyUtil.ProcCharacter.MemSet(0, bufLen - sLen, m_tmpBy, sLen + TMP_BUFFER_POS_RFU);
 
                 // Source length change
-                sLen = m_bufLen;
+                sLen = bufLen;
 
                 // Work whth temp buffer from now on
                 src = m_tmpBy;
@@ -107,14 +107,14 @@ namespace SecureProc
             }
 
             // Transform from here
-            if (m_decryptor != null)
+            if (decryptor != null)
             {
                 // Need do algorithm ourself
-                if (m_opMode == System.Security.Cryptography.CipherMode.ECB)
+                if (opMode == System.Security.Cryptography.CipherMode.ECB)
                 {
-                    sLen = m_encryptor.TransformBlock(src, sOff, sLen, des, dOff);
-                    m_rEncryptor.TransformBlock(des, dOff, sLen, des, dOff);
-                    m_decryptor.TransformBlock(des, dOff, sLen, des, dOff);
+                    sLen = encryptor.TransformBlock(src, sOff, sLen, des, dOff);
+                    rEncryptor.TransformBlock(des, dOff, sLen, des, dOff);
+                    decryptor.TransformBlock(des, dOff, sLen, des, dOff);
                 }
                 else
                 {
@@ -138,9 +138,9 @@ namespace SecureProc
                         }
 
                         // Do work
-                        m_encryptor.TransformBlock(m_tmpBy, 8, 8, m_tmpBy, 0);
-                        m_rEncryptor.TransformBlock(m_tmpBy, 0, 8, m_tmpBy, 8);
-                        m_decryptor.TransformBlock(m_tmpBy, 8, 8, m_tmpBy, 0);
+                        encryptor.TransformBlock(m_tmpBy, 8, 8, m_tmpBy, 0);
+                        rEncryptor.TransformBlock(m_tmpBy, 0, 8, m_tmpBy, 8);
+                        decryptor.TransformBlock(m_tmpBy, 8, 8, m_tmpBy, 0);
 
                         // Do Xor if decryption mode
                         if (cryptMode == Crypt_Mode.DECRYPTION)
@@ -169,7 +169,7 @@ namespace SecureProc
             else
             {
                 // Let the CryptoTransform to do algorithm
-                sLen = m_encryptor.TransformBlock(src, sOff, sLen, des, dOff);
+                sLen = encryptor.TransformBlock(src, sOff, sLen, des, dOff);
             }
 
             return sLen;
@@ -191,19 +191,19 @@ namespace SecureProc
         * ****************************************************************/
         public int CalMacByDes(byte[] src, int sOff, int sLen, byte[] iv, byte[] des, int dOff)
         {
-            System.Security.Cryptography.ICryptoTransform m_encryptor = null;
-            System.Security.Cryptography.ICryptoTransform m_decryptor = null;
-            System.Security.Cryptography.ICryptoTransform m_rEncryptor = null;
+            System.Security.Cryptography.ICryptoTransform encryptor = null;
+            System.Security.Cryptography.ICryptoTransform decryptor = null;
+            System.Security.Cryptography.ICryptoTransform rEncryptor = null;
 
             if (m_keyLen == 8)
             {
-                m_encryptor = NewTransform(m_lKey, System.Security.Cryptography.CipherMode.CBC, iv, Crypt_Mode.ENCRYPTION);
+                encryptor = NewTransform(m_lKey, System.Security.Cryptography.CipherMode.CBC, iv, Crypt_Mode.ENCRYPTION);
             }
             else if (m_keyLen == 16 || m_keyLen == 24)
             {
-                m_encryptor = NewTransform(m_lKey, System.Security.Cryptography.CipherMode.CBC, iv, Crypt_Mode.ENCRYPTION);
-                m_rEncryptor = NewTransform(m_rKey, System.Security.Cryptography.CipherMode.ECB, null, Crypt_Mode.ENCRYPTION);
-                m_decryptor = NewTransform(m_mKey, System.Security.Cryptography.CipherMode.ECB, null, Crypt_Mode.DECRYPTION);
+                encryptor = NewTransform(m_lKey, System.Security.Cryptography.CipherMode.CBC, iv, Crypt_Mode.ENCRYPTION);
+                rEncryptor = NewTransform(m_rKey, System.Security.Cryptography.CipherMode.ECB, null, Crypt_Mode.ENCRYPTION);
+                decryptor = NewTransform(m_mKey, System.Security.Cryptography.CipherMode.ECB, null, Crypt_Mode.DECRYPTION);
             }
             else
             {
@@ -211,24 +211,24 @@ namespace SecureProc
             }
 
             // If padding other 0 request, must first.Here I Implement for use.
-            int m_bufLen;
+            int bufLen;
             if ((sLen & 7) != 0)
             {
-                m_bufLen = ((sLen + 8) & ~7);
+                bufLen = ((sLen + 8) & ~7);
 
-                if (m_tmpBy.Length < m_bufLen)
+                if (m_tmpBy.Length < bufLen)
                 {
-                    m_tmpBy = new byte[m_bufLen + 10];
+                    m_tmpBy = new byte[bufLen + 10];
                 }
 
                 // Normal copy data to temp buffer
                 MyUtil.ProcCharacter.MemCpy(src, sOff, sLen, m_tmpBy, 0);
 
                 // Zero pading
-                MyUtil.ProcCharacter.MemSet(0, m_bufLen - sLen, m_tmpBy, sLen);
+                MyUtil.ProcCharacter.MemSet(0, bufLen - sLen, m_tmpBy, sLen);
 
                 // Source length change
-                sLen = m_bufLen;
+                sLen = bufLen;
 
                 // Work whth temp buffer from now on
                 src = m_tmpBy;
@@ -236,28 +236,28 @@ namespace SecureProc
             }
             else
             {
-                m_bufLen = sLen;
+                bufLen = sLen;
             }
 
             // Make sure the buffer is big enough
-            if (m_tmpBy.Length < m_bufLen)
+            if (m_tmpBy.Length < bufLen)
             {
-                m_tmpBy = new byte[m_bufLen + 10];      // I think the 10 is undance
+                m_tmpBy = new byte[bufLen + 10];      // I think the 10 is undance
             }
 
-            if (m_rEncryptor != null)
+            if (rEncryptor != null)
             {
                 // CBC encryptor
-                m_encryptor.TransformBlock(src, sOff, sLen, m_tmpBy, 0);
+                encryptor.TransformBlock(src, sOff, sLen, m_tmpBy, 0);
                 // ECB decryptor
-                m_decryptor.TransformBlock(m_tmpBy, m_bufLen - 8, 8, m_tmpBy, m_bufLen - 8);
+                decryptor.TransformBlock(m_tmpBy, bufLen - 8, 8, m_tmpBy, bufLen - 8);
                 // ECB encryptor
-                m_rEncryptor.TransformBlock(m_tmpBy, m_bufLen - 8, 8, des, dOff);
+                rEncryptor.TransformBlock(m_tmpBy, bufLen - 8, 8, des, dOff);
             }
             else
             {
-                m_encryptor.TransformBlock(src, sOff, sLen, m_tmpBy, 0);
-                MyUtil.ProcCharacter.MemCpy(m_tmpBy, m_bufLen - 8, 8, des, dOff);
+                encryptor.TransformBlock(src, sOff, sLen, m_tmpBy, 0);
+                MyUtil.ProcCharacter.MemCpy(m_tmpBy, bufLen - 8, 8, des, dOff);
             }
 
             return 8;
