@@ -57,7 +57,7 @@ namespace FileAnalysis.Code
 
         //process advanced functions
         private int m_invokeLevel = 0;
-        private string m_isInGotoProcess = null;
+        private string m_pendingGotoLabel = null;
         //process advanced scripts
         public int ProcessAdvancedScript (ref string advaceScriptObj, ref int lineNum)
         {
@@ -117,8 +117,6 @@ namespace FileAnalysis.Code
                     posParamStart++;
                     funcParm = proc.Substring(posParamStart, posParamStop - posParamStart).Trim();
 
-                    int posSearch = funcParm.IndexOf('(');
-
                     // A null result means unbalanced parentheses, which the caller sees as -1.
                     List<string> parsedParms = ParseParameters(funcParm);
                     if (parsedParms == null)
@@ -150,7 +148,7 @@ namespace FileAnalysis.Code
 
                     //if it's in the process of goto, don't do 
                     //incray lineNum except setlabel function
-                    if (m_isInGotoProcess != null && funcName != STR_FUNC_SET_LABEL)
+                    if (m_pendingGotoLabel != null && funcName != STR_FUNC_SET_LABEL)
                     {
                         if (m_invokeLevel == 0)
                         {
@@ -211,13 +209,13 @@ namespace FileAnalysis.Code
                                 // When a pending forward GOTO is in progress, lineNum is set to
                                 // the stored position of the pending label, and the GOTO ends
                                 // once its label is reached.
-                                if (m_isInGotoProcess != null)
+                                if (m_pendingGotoLabel != null)
                                 {
-                                    TLabelUnit labelUnit = GetLabel(m_isInGotoProcess);
+                                    TLabelUnit labelUnit = GetLabel(m_pendingGotoLabel);
                                     if (labelUnit != null)
                                     {
                                         lineNum = labelUnit.m_labelPos;
-                                        m_isInGotoProcess = null;
+                                        m_pendingGotoLabel = null;
                                     }
                                 }
                             }
@@ -299,7 +297,7 @@ namespace FileAnalysis.Code
                                 else
                                 {
                                     //if not found, set global
-                                    m_isInGotoProcess = parms[0];
+                                    m_pendingGotoLabel = parms[0];
                                 }
                             }
                             break;
@@ -355,10 +353,8 @@ namespace FileAnalysis.Code
             int level = 0;
             int i;
 
-            int posSearch;
             int posStart;
 
-            posSearch = 0;
             posStart = 0;
             for (i = 0; i < parameters.Length; i++)
             {
