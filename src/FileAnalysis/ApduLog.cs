@@ -88,13 +88,13 @@ namespace FileAnalysis
                 {
                     m_reportStream.Close();
                 }
-                string endTime = getLogDateTime(DateTime.Now);
+                string startTime = getLogDateTime(DateTime.Now);
                 // OpenOrCreate does not truncate; the name carries the second, so a new name
                 // normally gives a fresh file.
-                m_reportStream = File.Open(m_curDir + @"\" + "Report_" + endTime + REPORT_SUFFIEX,
+                m_reportStream = File.Open(m_curDir + @"\" + "Report_" + startTime + REPORT_SUFFIEX,
                     FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.Read);
                 WriteToReport("========================Report File=================================\r\n", false);
-                WriteToReport("startTime: " + endTime+"\r\n",false);
+                WriteToReport("startTime: " + startTime+"\r\n",false);
             }
             else
             {
@@ -308,7 +308,7 @@ namespace FileAnalysis
                     /// 读取文件
                     reportFile = m_reportStream;
                     byte[] readBuf = new byte[reportFile.Length];
-                    reportFile.Lock((int)0, reportFile.Length);
+                    reportFile.Lock(0, reportFile.Length);
                     long pos = reportFile.Position;
                     reportFile.Position = 0;
                     reportFile.Read(readBuf, 0, (int)reportFile.Length);
@@ -370,7 +370,7 @@ namespace FileAnalysis
                                 /// 已经打开 读取文件
                                 reportFile = m_reportStream;
                                 byte[] readBuf = new byte[reportFile.Length];
-                                reportFile.Lock((int)0, reportFile.Length);
+                                reportFile.Lock(0, reportFile.Length);
                                 long pos = reportFile.Position;
                                 reportFile.Position = 0;
                                 reportFile.Read(readBuf, 0, (int)reportFile.Length);
@@ -532,8 +532,7 @@ namespace FileAnalysis
         /// </summary>
         public static string getLogDate(DateTime dateTime)
         {
-            int year = dateTime.Year;
-            return year.ToString("D2") + dateTime.Month.ToString("D2") + dateTime.Day.ToString("D2");
+            return dateTime.Year.ToString("D2") + dateTime.Month.ToString("D2") + dateTime.Day.ToString("D2");
         }
         #endregion
     }

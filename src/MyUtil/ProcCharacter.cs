@@ -248,10 +248,8 @@ namespace MyUtil
         public static string ToStrHex(string src)
         {
             StringBuilder sb = new StringBuilder();
-            char c;
-            foreach (char item in src)
+            foreach (char c in src)
             {
-                c = item;
                 // Only the low 8 bits of each char are encoded, so a char above 0xFF loses its
                 // high byte.
                 sb.Append(((byte)c).ToString("X2"));
@@ -265,10 +263,8 @@ namespace MyUtil
             StringBuilder sb = new StringBuilder();
             c2Offset = 0;
 
-            char c;
-            foreach (char item in src)
+            foreach (char c in src)
             {
-                c = item;
                 //0~9
                 if (c >= '0' && c <= '9')
                 {

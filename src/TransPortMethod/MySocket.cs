@@ -138,7 +138,7 @@ namespace TransPortMethod
             {
                 return null;
             }
-            return (EndPoint)m_client.Client.RemoteEndPoint;
+            return m_client.Client.RemoteEndPoint;
         }
         /// <summary>
         /// 建立连接（传输层）
