@@ -363,7 +363,7 @@ namespace FileConvert
         public static string Data_To_TlvLike(string src)
         {
             byte[] srcBuffer;
-            int index, length, length1, count, tag, first;
+            int index, length, length1, count, valueLen, first;
             StringBuilder descBuilder;
             StringBuilder blankBuilder = new StringBuilder("\r\n ");
 
@@ -398,7 +398,7 @@ namespace FileConvert
 
                     //Length
                     length = length + 4;
-                    tag = (((int)srcBuffer[index]) << 8) | (((int)srcBuffer[index + 1]) & 0xFF);
+                    valueLen = (srcBuffer[index] << 8) | (srcBuffer[index + 1] & 0xFF);
                     index = index + 2;
                     descBuilder.Insert(length, TXT_SPLIT_SPACE);
                     length = length + 1;
@@ -409,11 +409,11 @@ namespace FileConvert
                     first = srcBuffer[index];
                     // A tag whose low five bits are all set continues into following bytes while
                     // bit 8 of each byte is set, as in BER-TLV. Any other tag is a single byte.
-                    if (((int)srcBuffer[index] & TLV_T_B1_b51_MASK_SUBBYTES) == ((int)TLV_T_B1_b51_SUBBYTES))//according to the first byte to check the tag length
+                    if ((srcBuffer[index] & TLV_T_B1_b51_MASK_SUBBYTES) == TLV_T_B1_b51_SUBBYTES)//according to the first byte to check the tag length
                     {
                         index++;
                         length1++;
-                        while (((int)srcBuffer[index] & TLV_T_B2X_b8_MASK_ANOTHER_BYTE) == ((int)TLV_T_B2X_b8_ANOTHER_BYTE))
+                        while ((srcBuffer[index] & TLV_T_B2X_b8_MASK_ANOTHER_BYTE) == TLV_T_B2X_b8_ANOTHER_BYTE)
                         {
                             index++;
                             length1++;
@@ -431,7 +431,7 @@ namespace FileConvert
 
                     // Long-form length: 0x81 or 0x82 is followed by that many length bytes. More
                     // than 5 length bytes is rejected, so that the value fits in an int.
-                    if ((srcBuffer[index] & 0x80) == 0x80)
+                    if ((srcBuffer[index] & TLV_L_B1_B8_MASK_MORE_BYTE) == TLV_L_B1_B8_MORE_BYTE)
                     {
                         length1 = srcBuffer[index] & 0x7F;
                         if (length1 > 5)
@@ -444,7 +444,7 @@ namespace FileConvert
                         // The length is read back from the hex text rather than from srcBuffer,
                         // because the text already holds the decoded characters at the current
                         // offset.
-                        tag = Convert.ToInt32(descBuilder.ToString(length, length1 << 1), 16);
+                        valueLen = Convert.ToInt32(descBuilder.ToString(length, length1 << 1), 16);
                         length = length + (length1 << 1);
                         index += length1;
                         descBuilder.Insert(length, TXT_SPLIT_SPACE);
@@ -452,7 +452,7 @@ namespace FileConvert
                     }
                     else
                     {
-                        tag = ((int)srcBuffer[index]);
+                        valueLen = srcBuffer[index];
                         length = length + 2;
                         index++;
                         descBuilder.Insert(length, TXT_SPLIT_SPACE);
@@ -462,7 +462,7 @@ namespace FileConvert
                     // A constructed tag's value holds nested TLVs: each following TLV is indented
                     // one more space and the value is parsed on. A primitive value is skipped
                     // below.
-                    if ((first & 0x20) == 0x20)
+                    if ((first & TLV_T_B1_b2_MASK_CONTRUCTED) == TLV_T_B1_b2_CONTRUCTED)
                     {
                         blankBuilder.Append(TXT_SPLIT_SPACE);
                         descBuilder.Insert(length, blankBuilder);
@@ -473,8 +473,8 @@ namespace FileConvert
 
                 // The prefixed form and primitive tags reach this point. The value is skipped
                 // whole, and the text offset moves by two characters per byte.
-                length = length + (tag << 1);
-                index += tag;
+                length = length + (valueLen << 1);
+                index += valueLen;
                 try
                 {
                     // An out-of-range insert means the data is shorter than its declared length.
