@@ -530,7 +530,7 @@ namespace PCSCLib
                 {
                     if (splitPos == 0)
                     {
-                        list.Add(((cur_pos >> 0x10) & 0xff).ToString("X2") + scriptHead + (((int)cur_pos) & 0xffff).ToString("X4") + tmpPara + "(9000)");
+                        list.Add(((cur_pos >> 0x10) & 0xff).ToString("X2") + scriptHead + (cur_pos & 0xffff).ToString("X4") + tmpPara + "(9000)");
                     }
                     else
                     {
