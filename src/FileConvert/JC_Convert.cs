@@ -2171,6 +2171,7 @@ namespace FileConvert
                                 s_errorMsg = "set-key key error";
                                 return null;
                             }
+                            strList.Add(";Successful to set the key");
                         }
                         else if (tempStrings.Length == 1)
                         {

@@ -1530,6 +1530,7 @@ namespace PCSCLib
                     addMessage("public const String TXT_SCRIPT_GET_CARD_INFORE = \".CARD-INFO\";");
                     addMessage("private const String TXT_SCRIPT_SEND = \"./SEND\";");
                     addMessage("private const String TXT_SCRIPT_SEND1 = \".SEND\";");
+                    result = 0;
                     break;
             }
             return result;

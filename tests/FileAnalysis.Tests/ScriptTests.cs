@@ -19,6 +19,7 @@ namespace FileAnalysis.Tests
             FormMain form = Harness.Window();
             Assert.Contains("already sleep100ms", Harness.Command(form, ".SLEEP 100"));
             Assert.Contains(".SWITCHIGNOREAPPLET", Harness.Command(form, ".HELP"));
+            Assert.Equal("Command execution success", Harness.Status(form));
         }
 
         [Fact]

@@ -111,6 +111,7 @@ namespace FileAnalysis.Tests
         {
             FormMain form = Harness.StartWithAgent();
             Harness.Command(form, ".SET-KEY 00 " + KEY);
+            Assert.Equal("Command execution success", Harness.Status(form));
             string output = Harness.Command(form, ".AUTH CMAC");
             Assert.Contains("Session Key(Dek)", output);
             Assert.DoesNotContain("failure", output);
